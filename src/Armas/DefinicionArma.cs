@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Skills = global::Skills;
 
 namespace RelicsOfAsgard.Armas
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using HarmonyLib;
 using RelicsOfAsgard.Armas;
-using RelicsOfAsgard.Comunes;
 using RelicsOfAsgard.Configuracion;
 using UnityEngine;
 

@@ -96,8 +96,10 @@ namespace RelicsOfAsgard.Efectos
                 Color = _config.Bind("14 - Efectos", clave + "_Color", color ?? "",
                     "Color de las partes visuales: \"r, g, b\" (0–1), \"arma\" o vacío (el original).")
             };
-            evento.Prefabs.SettingChanged += (_, __) => _resueltos.Remove(clave);
-            evento.Color.SettingChanged += (_, __) => _resueltos.Remove(clave);
+            // Las listas se guardan por evento y arma (clave|arma): al cambiar el evento se olvidan todas.
+            EventHandler olvidar = (_, __) => _resueltos.Keys.Where(k => k.StartsWith(clave + "|", StringComparison.OrdinalIgnoreCase)).ToList().ForEach(k => _resueltos.Remove(k));
+            evento.Prefabs.SettingChanged += olvidar;
+            evento.Color.SettingChanged += olvidar;
             _eventos[clave] = evento;
         }
 

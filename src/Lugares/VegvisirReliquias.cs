@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Jotunn.Managers;
 using RelicsOfAsgard.Armas;
-using RelicsOfAsgard.Comunes;
 using RelicsOfAsgard.Configuracion;
-using RelicsOfAsgard.Tesoros;
 using UnityEngine;
 
 namespace RelicsOfAsgard.Lugares

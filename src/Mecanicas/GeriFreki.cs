@@ -6,7 +6,6 @@ using Jotunn.Utils;
 using Jotunn.Managers;
 using System.Collections.Generic;
 using System.Linq;
-using RelicsOfAsgard.Utilidades;
 using RelicsOfAsgard.Configuracion;
 using RelicsOfAsgard.Armas;
 using RelicsOfAsgard.Efectos;

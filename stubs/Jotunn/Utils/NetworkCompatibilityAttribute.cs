@@ -1,0 +1,34 @@
+// Small working replacement of the Jotunn library, part NetworkCompatibility: how strictly clients
+// must match the mod. One process is server and only client here, so nothing is refused.
+using System;
+
+namespace Jotunn.Utils
+{
+    public enum CompatibilityLevel
+    {
+        NotEnforced,
+        VersionCheckOnly,
+        EveryoneMustHaveMod
+    }
+
+    public enum VersionStrictness
+    {
+        None,
+        Major,
+        Minor,
+        Patch
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
+    public class NetworkCompatibilityAttribute : Attribute
+    {
+        public CompatibilityLevel EnforceModOnClients { get; set; }
+        public VersionStrictness EnforceSameVersion { get; set; }
+
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
+        {
+            EnforceModOnClients = enforceModOnClients;
+            EnforceSameVersion = enforceSameVersion;
+        }
+    }
+}
