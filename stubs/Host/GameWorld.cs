@@ -40,12 +40,16 @@ namespace Host
 			main.AddComponent<global::Console>();
 			main.AddComponent<MessageHud>();
 			main.AddComponent<Minimap>();
+			main.AddComponent<InventoryGui>();
+			main.AddComponent<TextViewer>();
+			main.AddComponent<MaterialMan>();
 			main.SetActive(true);
 			// The start plays the world's host, who has typed devcommands.
 			Terminal.m_cheat = true;
 			Frames(2);
 
-			GameObject player = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), new Vector3(0f, 30f, 0f), Quaternion.identity);
+			Vector3 spawn = new Vector3(0f, ZoneSystem.instance.GetGroundHeight(Vector3.zero), 0f);
+			GameObject player = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), spawn, Quaternion.identity);
 			global::Player.m_localPlayer = player.GetComponent<Player>();
 			Frames(2);
 		}
@@ -105,7 +109,9 @@ namespace Host
 				{
 					float total = 15f + 12f * i;
 					GameObject w = Weapon(kind[0], kind[i], total);
-					if (kind[0] == "Spear") w.GetComponent<ItemDrop>().m_itemData.m_shared.m_secondaryAttack.m_attackProjectile = spearProjectile;
+					if (kind[0] != "Spear") continue;
+					w.GetComponent<ItemDrop>().m_itemData.m_shared.m_secondaryAttack.m_attackProjectile = spearProjectile;
+					w.GetComponent<ItemDrop>().m_itemData.m_shared.m_secondaryAttack.m_consumeItem = true;
 				}
 			}
 
@@ -230,6 +236,9 @@ namespace Host
 				m_attackRange = kind == "Spear" ? 2.5f : 2f,
 				m_attackAngle = 90f,
 				m_projectileVel = 40f,
+				m_projectileVelMin = 10f,
+				m_bowDraw = kind == "Bow",
+				m_drawDurationMin = 1f,
 			};
 			s.m_secondaryAttack = new Attack
 			{
@@ -269,6 +278,10 @@ namespace Host
 			Transform visual = new GameObject("Visual").transform;
 			visual.SetParent(go.transform, false);
 			visual.gameObject.AddComponent<Animator>();
+			visual.gameObject.AddComponent<CharacterAnimEvent>();
+			go.AddComponent<ZSyncAnimation>();
+			go.AddComponent<Skills>();
+			go.AddComponent<PlayerController>();
 			Transform body = Box(visual, "body", new Vector3(0.6f, 1.8f, 0.4f)).transform;
 			VisEquipment vis = go.AddComponent<VisEquipment>();
 			vis.m_rightHand = Joint(visual, "RightHand", new Vector3(0.4f, 1.1f, 0.2f));
@@ -312,6 +325,7 @@ namespace Host
 				m_biome = Heightmap.Biome.Meadows,
 				m_quantity = 1,
 				m_prioritized = true,
+				m_centerFirst = true,
 			};
 		}
 	}

@@ -3,7 +3,7 @@
 using System;
 using UnityEngine;
 
-public class Container : MonoBehaviour, Interactable
+public class Container : MonoBehaviour
 {
 	public string m_name = "Container";
 	public int m_width = 3;
@@ -34,18 +34,6 @@ public class Container : MonoBehaviour, Interactable
 		m_onTakeAllSuccess?.Invoke();
 		return true;
 	}
-
-	public bool Interact(Humanoid user, bool hold, bool alt)
-	{
-		if (hold)
-		{
-			return false;
-		}
-		InventoryGui.instance?.Show(this);
-		return true;
-	}
-
-	public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 public class TombStone : MonoBehaviour, Interactable
@@ -89,16 +77,9 @@ public class TombStone : MonoBehaviour, Interactable
 	}
 }
 
-public class Incinerator : MonoBehaviour, Interactable
+public class Incinerator : MonoBehaviour
 {
 	public Container m_container;
-
-	public bool Interact(Humanoid user, bool hold, bool alt)
-	{
-		return !hold && OnIncinerate(user);
-	}
-
-	public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
 	// Burns every item in the chest.
 	public bool OnIncinerate(Humanoid user)

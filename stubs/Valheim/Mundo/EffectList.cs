@@ -25,18 +25,6 @@ public class EffectList
 
 	public EffectData[] m_effectPrefabs = new EffectData[0];
 
-	public bool HasEffects()
-	{
-		foreach (EffectData effect in m_effectPrefabs)
-		{
-			if (effect != null && effect.m_enabled && effect.m_prefab != null)
-			{
-				return true;
-			}
-		}
-		return false;
-	}
-
 	// Instantiates every enabled prefab (of that variant) at basePos; attached ones follow baseParent.
 	public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID hitObject = default)
 	{

@@ -21,9 +21,6 @@ public class Inventory
 		m_height = h;
 	}
 
-	public int GetWidth() => m_width;
-	public int GetHeight() => m_height;
-
 	public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
 	public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
@@ -183,7 +180,6 @@ public class Inventory
 		item.m_stack = Mathf.Clamp(stack, 1, item.m_shared.m_maxStackSize);
 		item.m_quality = quality;
 		item.m_variant = variant;
-		item.m_durability = item.GetMaxDurability(quality);
 		item.m_crafterID = crafterID;
 		item.m_crafterName = crafterName;
 		return AddItem(item) ? item : null;
@@ -284,7 +280,6 @@ public class Inventory
 		{
 			pkg.Write(item.m_dropPrefab != null ? item.m_dropPrefab.name : "");
 			pkg.Write(item.m_stack);
-			pkg.Write(item.m_durability);
 			pkg.Write(item.m_gridPos);
 			pkg.Write(item.m_equipped);
 			pkg.Write(item.m_quality);
@@ -312,7 +307,6 @@ public class Inventory
 		{
 			string name = pkg.ReadString();
 			int stack = pkg.ReadInt();
-			float durability = pkg.ReadSingle();
 			Vector2i pos = pkg.ReadVector2i();
 			bool equipped = pkg.ReadBool();
 			int quality = pkg.ReadInt();
@@ -326,7 +320,6 @@ public class Inventory
 				continue;
 			}
 			item.m_stack = stack;
-			item.m_durability = durability;
 			item.m_equipped = equipped;
 			item.m_quality = quality;
 			item.m_variant = variant;

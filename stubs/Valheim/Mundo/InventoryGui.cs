@@ -171,7 +171,6 @@ public class InventoryGui : MonoBehaviour
 				return;
 			}
 			upgrade.m_quality = quality;
-			upgrade.m_durability = upgrade.GetMaxDurability();
 		}
 		else
 		{

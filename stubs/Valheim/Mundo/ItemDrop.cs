@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
-public class ItemDrop : MonoBehaviour, Hoverable, Interactable
+public class ItemDrop : MonoBehaviour
 {
 	[Serializable]
 	public class ItemData
@@ -47,10 +47,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 			public Sprite[] m_icons = new Sprite[0];
 			public int m_maxStackSize = 1;
 			public int m_maxQuality = 1;
-			public float m_weight = 1f;
-			public float m_maxDurability = 100f;
-			public float m_durabilityPerLevel = 50f;
-			public bool m_useDurability;
 			public Skills.SkillType m_skillType = Skills.SkillType.Swords;
 			public int m_toolTier;
 			public HitData.DamageTypes m_damages;
@@ -67,7 +63,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 		}
 
 		public int m_stack = 1;
-		public float m_durability = 100f;
 		public int m_quality = 1;
 		public int m_variant;
 		public SharedData m_shared = new SharedData();
@@ -99,10 +94,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 			return damages;
 		}
 
-		public float GetMaxDurability() => GetMaxDurability(m_quality);
-
-		public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
-
 		// Block power at the item's quality, raised by half again at full skill.
 		public float GetBlockPower(float skillFactor)
 		{
@@ -125,21 +116,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 			}
 		}
 
-		public bool IsTwoHanded()
-		{
-			return m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft
-				|| m_shared.m_itemType == ItemType.Bow;
-		}
-
-		public Sprite GetIcon()
-		{
-			return m_shared.m_icons != null && m_shared.m_icons.Length > 0
-				? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)]
-				: null;
-		}
 	}
 
-	public bool m_autoPickup = true;
 	public ItemData m_itemData = new ItemData();
 
 	private ZNetView m_nview;
@@ -180,7 +158,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 			return;
 		}
 		ZDO zdo = m_nview.GetZDO();
-		zdo.Set(ZDOVars.s_durability, m_itemData.m_durability);
 		zdo.Set(ZDOVars.s_stack, m_itemData.m_stack);
 		zdo.Set(ZDOVars.s_quality, m_itemData.m_quality);
 		zdo.Set(ZDOVars.s_variant, m_itemData.m_variant);
@@ -195,29 +172,11 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 			return;
 		}
 		ZDO zdo = m_nview.GetZDO();
-		m_itemData.m_durability = zdo.GetFloat(ZDOVars.s_durability, m_itemData.m_durability);
 		m_itemData.m_stack = zdo.GetInt(ZDOVars.s_stack, m_itemData.m_stack);
 		m_itemData.m_quality = zdo.GetInt(ZDOVars.s_quality, m_itemData.m_quality);
 		m_itemData.m_variant = zdo.GetInt(ZDOVars.s_variant, m_itemData.m_variant);
 		m_itemData.m_crafterID = zdo.GetLong(ZDOVars.s_crafterID, m_itemData.m_crafterID);
 		m_itemData.m_crafterName = zdo.GetString(ZDOVars.s_crafterName, m_itemData.m_crafterName);
-	}
-
-	public bool CanPickup(bool autoPickupDelay = true) => m_nview == null || m_nview.IsValid();
-
-	public void Pickup(Humanoid character)
-	{
-		if (CanPickup())
-		{
-			Load();
-			character.Pickup(gameObject);
-		}
-	}
-
-	// A player let go of it: it isn't picked up again on its own.
-	public void OnPlayerDrop()
-	{
-		m_autoPickup = false;
 	}
 
 	// Puts a copy of the item (amount of its stack) into the world.
@@ -233,28 +192,4 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 		drop.Save();
 		return drop;
 	}
-
-	public string GetHoverText()
-	{
-		string text = m_itemData.m_shared.m_name;
-		if (m_itemData.m_stack > 1)
-		{
-			text += " x" + m_itemData.m_stack;
-		}
-		return Localization.instance.Localize(text + "\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup");
-	}
-
-	public string GetHoverName() => m_itemData.m_shared.m_name;
-
-	public bool Interact(Humanoid character, bool repeat, bool alt)
-	{
-		if (repeat)
-		{
-			return false;
-		}
-		Pickup(character);
-		return true;
-	}
-
-	public bool UseItem(Humanoid user, ItemData item) => false;
 }

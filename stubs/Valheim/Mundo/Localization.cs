@@ -79,17 +79,7 @@ public class Localization
 		return s_word.Replace(text, m => Translate(m.Groups[1].Value));
 	}
 
-	public string Localize(string text, params string[] words)
-	{
-		string result = Localize(text);
-		for (int i = 0; i < words.Length; i++)
-		{
-			result = result.Replace("$" + (i + 1), Localize(words[i]));
-		}
-		return result;
-	}
-
-	public string Translate(string word)
+	private string Translate(string word)
 	{
 		if (word.StartsWith("KEY_"))
 		{

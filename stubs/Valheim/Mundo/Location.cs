@@ -6,7 +6,6 @@ using UnityEngine;
 public class Location : MonoBehaviour
 {
 	public float m_exteriorRadius = 20f;
-	public float m_interiorRadius = 20f;
 	public bool m_clearArea = true;
 	public bool m_noBuild = true;
 }

@@ -12,8 +12,6 @@ namespace SoftReferenceableAssets
 			m_asset = asset;
 		}
 
-		public bool IsValid => m_asset != null;
-		public bool IsLoaded => m_loads > 0;
 		public T Asset => m_asset;
 
 		public void Load() => m_loads++;

@@ -13,23 +13,18 @@ public class Terminal : UnityEngine.MonoBehaviour
 	{
 		public ConsoleEventArgs(string line, Terminal context)
 		{
-			FullLine = line;
 			Context = context;
 			Args = line.Split(' ');
 		}
 
 		// The typed words, the command first.
 		public string[] Args { get; }
-		public string FullLine { get; }
 		public Terminal Context { get; }
-		public int Length => Args.Length;
-		public string this[int i] => Args[i];
 	}
 
 	public class ConsoleCommand
 	{
 		private readonly ConsoleEvent m_action;
-		private readonly ConsoleOptionsFetcher m_optionsFetcher;
 
 		public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false,
 			bool isNetwork = false, bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false,
@@ -38,19 +33,14 @@ public class Terminal : UnityEngine.MonoBehaviour
 			Command = command.ToLowerInvariant();
 			Description = description;
 			IsCheat = isCheat;
-			IsNetwork = isNetwork;
-			OnlyServer = onlyServer;
 			IsSecret = isSecret;
 			m_action = action;
-			m_optionsFetcher = optionsFetcher;
 			commands[Command] = this;
 		}
 
 		public string Command { get; }
 		public string Description { get; }
 		public bool IsCheat { get; }
-		public bool IsNetwork { get; }
-		public bool OnlyServer { get; }
 		public bool IsSecret { get; }
 
 		public bool IsValid(Terminal context, bool skipAllowedCheck = false)
@@ -59,8 +49,6 @@ public class Terminal : UnityEngine.MonoBehaviour
 		}
 
 		public void RunAction(ConsoleEventArgs args) => m_action?.Invoke(args);
-
-		public List<string> GetTabOptions() => m_optionsFetcher != null ? m_optionsFetcher() : null;
 	}
 
 	public static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();

@@ -33,11 +33,6 @@ public static class Utils
 		int i = name.IndexOf("(Clone)", StringComparison.Ordinal);
 		return i >= 0 ? name.Substring(0, i) : name;
 	}
-
-	public static string GetPrefabName(GameObject gameObject)
-	{
-		return GetPrefabName(gameObject.name);
-	}
 }
 
 [Serializable]
@@ -67,8 +62,6 @@ public struct Vector2s : IEquatable<Vector2s>
 {
 	public short x;
 	public short y;
-
-	public static readonly Vector2s zero = new Vector2s(0, 0);
 
 	public Vector2s(int x, int y)
 	{

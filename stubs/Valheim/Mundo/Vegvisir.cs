@@ -1,5 +1,4 @@
-// Stand-in for Valheim's Vegvisir and RuneStone: stones that, read, pin locations on the map or
-// show a text.
+// Stand-in for Valheim's Vegvisir (a stone that, read, pins locations on the map) and TextViewer.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -35,29 +34,6 @@ public class Vegvisir : MonoBehaviour, Hoverable, Interactable
 				(int)location.m_pinType, true, location.m_discoverAll);
 		}
 		character.Message(MessageHud.MessageType.Center, "$msg_locationrevealed");
-		return true;
-	}
-
-	public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-}
-
-public class RuneStone : MonoBehaviour, Hoverable, Interactable
-{
-	public string m_name = "Rune stone";
-	public string m_topic = "";
-	public string m_text = "";
-
-	public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_rune_read");
-
-	public string GetHoverName() => m_name;
-
-	public bool Interact(Humanoid character, bool hold, bool alt)
-	{
-		if (hold)
-		{
-			return false;
-		}
-		TextViewer.instance?.ShowText(TextViewer.Style.Rune, m_topic, m_text, true);
 		return true;
 	}
 

@@ -34,8 +34,6 @@ public class WorldGenerator
 		return d < LandRadius ? Heightmap.Biome.BlackForest : Heightmap.Biome.Ocean;
 	}
 
-	public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
-
 	// Height above the world's zero; the sea is at ZoneSystem.m_waterLevel (30 m).
 	public float GetHeight(float wx, float wy)
 	{

@@ -40,7 +40,6 @@ public class ZDO
 
 	private int m_prefab;
 	private Vector3 m_position;
-	private Quaternion m_rotation = Quaternion.identity;
 	private long m_owner;
 	private bool m_valid = true;
 
@@ -49,10 +48,8 @@ public class ZDO
 	private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
 	private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
 	private readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-	private readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
 
 	public bool Persistent { get; set; }
-	public bool Distant { get; set; }
 	public ObjectType Type { get; set; }
 
 	public ZDO(ZDOID id, Vector3 position, int prefab)
@@ -66,7 +63,6 @@ public class ZDO
 	internal void Invalidate() => m_valid = false;
 
 	public int GetPrefab() => m_prefab;
-	public void SetPrefab(int prefab) => m_prefab = prefab;
 
 	public Vector3 GetPosition() => m_position;
 
@@ -82,11 +78,7 @@ public class ZDO
 
 	public Vector2s GetSector() => ZoneSystem.GetZone(m_position);
 
-	public Quaternion GetRotation() => m_rotation;
-	public void SetRotation(Quaternion rot) => m_rotation = rot;
-
 	public long GetOwner() => m_owner;
-	public bool HasOwner() => m_owner != 0L;
 	public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 	public void SetOwner(long uid) => m_owner = uid;
 
@@ -97,22 +89,6 @@ public class ZDO
 	public void Set(int hash, float value) => m_floats[hash] = value;
 	public void Set(int hash, string value) => m_strings[hash] = value;
 	public void Set(int hash, Vector3 value) => m_vec3[hash] = value;
-	public void Set(int hash, Quaternion value) => m_quats[hash] = value;
-
-	public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-	public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-	public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-	public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-	public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-	public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-	public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-
-	// A ZDOID is kept as two longs under "<name>_u" and "<name>_i".
-	public void Set(string name, ZDOID id)
-	{
-		Set(name + "_u", id.UserID);
-		Set(name + "_i", (long)id.ID);
-	}
 
 	public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
 	public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
@@ -120,22 +96,6 @@ public class ZDO
 	public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
 	public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
 	public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-	public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
-
-	public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-	public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
-	public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
-	public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-	public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-	public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-	public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-
-	public ZDOID GetZDOID(string name)
-	{
-		long user = GetLong(name + "_u");
-		long id = GetLong(name + "_i");
-		return new ZDOID(user, (uint)id);
-	}
 
 	public override string ToString() => m_uid.ToString();
 }
@@ -152,7 +112,6 @@ public static class ZDOVars
 	public static readonly int s_playerID = "playerID".GetStableHashCode();
 	public static readonly int s_playerName = "playerName".GetStableHashCode();
 	public static readonly int s_creator = "creator".GetStableHashCode();
-	public static readonly int s_durability = "durability".GetStableHashCode();
 	public static readonly int s_stack = "stack".GetStableHashCode();
 	public static readonly int s_quality = "quality".GetStableHashCode();
 	public static readonly int s_variant = "variant".GetStableHashCode();

@@ -33,9 +33,5 @@ public class ZNet : MonoBehaviour
 
 	public bool IsDedicated() => false;
 
-	public long GetUID() => ZDOMan.GetSessionID();
-
 	public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
-
-	public double GetTimeSeconds() => m_netTime;
 }

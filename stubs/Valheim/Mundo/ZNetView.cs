@@ -11,9 +11,7 @@ public class ZNetView : MonoBehaviour
 	public static bool m_forceDisableInit;
 
 	public bool m_persistent;
-	public bool m_distant;
 	public ZDO.ObjectType m_type;
-	public bool m_syncInitialScale;
 
 	private ZDO m_zdo;
 	private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
@@ -26,13 +24,7 @@ public class ZNetView : MonoBehaviour
 		}
 		m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject.name).GetStableHashCode());
 		m_zdo.Persistent = m_persistent;
-		m_zdo.Distant = m_distant;
 		m_zdo.Type = m_type;
-		m_zdo.SetRotation(transform.rotation);
-		if (m_syncInitialScale)
-		{
-			m_zdo.Set("scale", transform.localScale);
-		}
 		if (ZNetScene.instance != null)
 		{
 			ZNetScene.instance.AddInstance(m_zdo, this);
@@ -53,8 +45,6 @@ public class ZNetView : MonoBehaviour
 
 	public bool IsOwner() => IsValid() && m_zdo.IsOwner();
 
-	public bool HasOwner() => IsValid() && m_zdo.HasOwner();
-
 	public void ClaimOwnership()
 	{
 		if (IsValid())
@@ -67,11 +57,6 @@ public class ZNetView : MonoBehaviour
 
 	public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
 	public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
-	public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
-	public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-	public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = f;
-
-	public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
 	// The owner, every peer or any one peer is this process: the handler runs now.
 	public void InvokeRPC(long targetID, string method, params object[] parameters)

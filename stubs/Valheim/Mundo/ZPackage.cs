@@ -21,20 +21,10 @@ public class ZPackage
 	}
 
 	public void Write(int data) => m_writer.Write(data);
-	public void Write(uint data) => m_writer.Write(data);
 	public void Write(long data) => m_writer.Write(data);
 	public void Write(float data) => m_writer.Write(data);
-	public void Write(double data) => m_writer.Write(data);
 	public void Write(bool data) => m_writer.Write(data);
 	public void Write(string data) => m_writer.Write(data ?? "");
-
-	public void Write(byte[] data)
-	{
-		m_writer.Write(data.Length);
-		m_writer.Write(data);
-	}
-
-	public void Write(ZPackage pkg) => Write(pkg.GetArray());
 
 	public void Write(Vector3 v3)
 	{
@@ -64,20 +54,10 @@ public class ZPackage
 	}
 
 	public int ReadInt() => m_reader.ReadInt32();
-	public uint ReadUInt() => m_reader.ReadUInt32();
 	public long ReadLong() => m_reader.ReadInt64();
 	public float ReadSingle() => m_reader.ReadSingle();
-	public double ReadDouble() => m_reader.ReadDouble();
 	public bool ReadBool() => m_reader.ReadBoolean();
 	public string ReadString() => m_reader.ReadString();
-
-	public byte[] ReadByteArray()
-	{
-		int count = m_reader.ReadInt32();
-		return m_reader.ReadBytes(count);
-	}
-
-	public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
 	public Vector3 ReadVector3()
 	{
@@ -114,19 +94,5 @@ public class ZPackage
 	{
 		m_writer.Flush();
 		return m_stream.ToArray();
-	}
-
-	public int Size()
-	{
-		m_writer.Flush();
-		return (int)m_stream.Length;
-	}
-
-	public int GetPos() => (int)m_stream.Position;
-
-	public void SetPos(int pos)
-	{
-		m_writer.Flush();
-		m_stream.Position = pos;
 	}
 }

@@ -16,10 +16,7 @@ public class ZRoutedRpc
 		instance = this;
 	}
 
-	public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
 	public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
-	public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
-	public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
 	public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) => m_functions[name.GetStableHashCode()] = f;
 
 	// Every peer, the server and any one peer are this process: the handler runs now.
@@ -29,11 +26,6 @@ public class ZRoutedRpc
 		{
 			RpcCall.Invoke(f, ZDOMan.GetSessionID(), parameters);
 		}
-	}
-
-	public void InvokeRoutedRPC(string methodName, params object[] parameters)
-	{
-		InvokeRoutedRPC(ZDOMan.GetSessionID(), methodName, parameters);
 	}
 }
 

@@ -16,7 +16,6 @@ public class ZSFX : MonoBehaviour
 	private float m_baseVolume = 1f;
 	private float m_pitchModifier = 1f;
 	private float m_volumeModifier = 1f;
-	private bool m_playing;
 
 	private void Awake()
 	{
@@ -41,19 +40,7 @@ public class ZSFX : MonoBehaviour
 		m_baseVolume = Random.Range(m_minVol, m_maxVol);
 		Apply();
 		m_audioSource.Play();
-		m_playing = true;
 	}
-
-	public void Stop()
-	{
-		if (m_audioSource != null)
-		{
-			m_audioSource.Stop();
-		}
-		m_playing = false;
-	}
-
-	public bool IsPlaying() => m_playing && m_audioSource != null && m_audioSource.isPlaying;
 
 	public void SetPitchModifier(float p)
 	{

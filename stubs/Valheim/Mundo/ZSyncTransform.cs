@@ -1,4 +1,4 @@
-// Stand-in for Valheim's ZSyncTransform: the owner writes the object's position and rotation to its ZDO.
+// Stand-in for Valheim's ZSyncTransform: the owner writes the object's position to its ZDO.
 using UnityEngine;
 
 public class ZSyncTransform : MonoBehaviour
@@ -16,8 +16,6 @@ public class ZSyncTransform : MonoBehaviour
 		{
 			return;
 		}
-		ZDO zdo = m_nview.GetZDO();
-		zdo.SetPosition(transform.position);
-		zdo.SetRotation(transform.rotation);
+		m_nview.GetZDO().SetPosition(transform.position);
 	}
 }

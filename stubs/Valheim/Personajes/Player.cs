@@ -47,13 +47,6 @@ public class Player : Humanoid
 	public long GetPlayerID() => IsOwner() ? m_nview.GetZDO().GetLong(ZDOVars.s_playerID, 0L) : 0L;
 	public string GetPlayerName() => IsOwner() ? m_nview.GetZDO().GetString(ZDOVars.s_playerName, "...") : "...";
 
-	public void SetPlayerID(long playerID, string name)
-	{
-		if (!IsOwner()) return;
-		m_nview.GetZDO().Set(ZDOVars.s_playerID, playerID);
-		m_nview.GetZDO().Set(ZDOVars.s_playerName, name);
-	}
-
 	// ------------------------------------------------------------------ the frame
 
 	public void Update()
