@@ -267,7 +267,7 @@ namespace Host
 			c.m_name = name;
 			c.m_health = health;
 			c.m_boss = boss;
-			Box(go.transform, "Visual", new Vector3(1f, 1.5f, 1f));
+			Box(go.transform, "Visual", new Vector3(1f, 1.5f, 1f)).AddComponent<Animator>();
 		}
 
 		static void PlayerPrefab()
@@ -284,7 +284,9 @@ namespace Host
 			go.AddComponent<PlayerController>();
 			Transform body = Box(visual, "body", new Vector3(0.6f, 1.8f, 0.4f)).transform;
 			VisEquipment vis = go.AddComponent<VisEquipment>();
-			vis.m_rightHand = Joint(visual, "RightHand", new Vector3(0.4f, 1.1f, 0.2f));
+			// The right arm's bones, shoulder to grip, as the game's skeleton has them.
+			Transform arm = Joint(Joint(visual, "RightArm", new Vector3(0.25f, 1.45f, 0f)), "RightForeArm", new Vector3(0.1f, -0.2f, 0.1f));
+			vis.m_rightHand = Joint(Joint(arm, "RightHand", new Vector3(0.05f, -0.15f, 0.1f)), "RightHand_Attach", Vector3.zero);
 			vis.m_leftHand = Joint(visual, "LeftHand", new Vector3(-0.4f, 1.1f, 0.2f));
 			vis.m_backMelee = Joint(visual, "BackMelee", new Vector3(0f, 1.3f, -0.25f));
 			vis.m_backTwohandedMelee = Joint(visual, "BackTwohandedMelee", new Vector3(0f, 1.3f, -0.25f));
