@@ -364,6 +364,8 @@ public class ZoneSystem : MonoBehaviour
 
 	public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
 
+	public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
+
 	private void AddToCaches(LocationInstance instance)
 	{
 		ZoneLocation location = instance.m_location;
