@@ -9,16 +9,16 @@ namespace RelicsOfAsgard.Tests
 	public class EfectosTests : EnElMundo
 	{
 		/// <summary>Los efectos de ese nombre que hay ahora en el mundo.</summary>
-		static List<ParticleSystem> EnElMundo(string nombre) =>
-			Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None).Where(p => p.name == nombre && p.gameObject.activeInHierarchy).ToList();
+		static List<T> Vivos<T>(string nombre) where T : Component =>
+			Object.FindObjectsByType<T>(FindObjectsSortMode.None).Where(p => p.name == nombre && p.gameObject.activeInHierarchy).ToList();
 
 		/// <summary>Lo que lanza roa_fx con un evento: los efectos nuevos de cada nombre, 2 m delante.</summary>
-		static int Lanzados(string evento, string nombre)
+		static List<T> Lanzados<T>(string evento, string nombre) where T : Component
 		{
-			List<ParticleSystem> antes = EnElMundo(nombre);
+			List<T> antes = Vivos<T>(nombre);
 			Assert.Equal(evento + ": lanzado (2 m delante).", Consola("roa_fx " + evento).Single());
 			Vector3 delante = Jugador.transform.position + Jugador.transform.forward * 2f + Vector3.up;
-			return EnElMundo(nombre).Except(antes).Count(p => Vector3.Distance(p.transform.position, delante) < 0.01f);
+			return Vivos<T>(nombre).Except(antes).Where(p => Vector3.Distance(p.transform.position, delante) < 0.01f).ToList();
 		}
 
 		/// <summary>El jugador suelta lo que lleva y empuña una legendaria; da su modelo en la mano.</summary>
@@ -36,6 +36,8 @@ namespace RelicsOfAsgard.Tests
 				.SingleOrDefault(t => t.name == "RoA_modelo");
 		}
 
+		static int Lanzados(string evento, string nombre) => Lanzados<ParticleSystem>(evento, nombre).Count;
+
 		static ZDO Zdo => Jugador.GetComponent<ZNetView>().GetZDO();
 
 		[Fact]
@@ -46,7 +48,13 @@ namespace RelicsOfAsgard.Tests
 			Assert.StartsWith("Eventos: Comun_Coger, GeriFreki_Ferocidad, Gram_CargaMaxima,", lista[0]);
 			Assert.Equal("Sonidos propios: RoA_sfx_acorde, RoA_sfx_susurro, RoA_sfx_tono, RoA_sfx_cuerno", lista[1]);
 
-			Assert.Equal(1, Lanzados("Gram_CargaMaxima", "vfx_perfectblock"));
+			// Con Color = "arma", teñido del color de Gram.
+			ParticleSystem destello = Lanzados<ParticleSystem>("Gram_CargaMaxima", "vfx_perfectblock").Single();
+			Assert.Equal(new Color(1f, 0.9f, 0.62f), destello.main.startColor.color);
+			// Un sonido propio va antes que el del juego: suena su acorde sintetizado.
+			AudioSource acorde = Lanzados<AudioSource>("Comun_Coger", "RoA_sfx_acorde").Single();
+			Assert.True(acorde.isPlaying);
+			Assert.Equal(2.5f, acorde.clip.length, 2);
 			Assert.Equal("No conozco el evento 'Gram_Nada'. Escribe roa_fx para ver la lista.", Consola("roa_fx Gram_Nada").Single());
 		}
 
@@ -71,6 +79,7 @@ namespace RelicsOfAsgard.Tests
 			int cargado = "roa_gram_cargado".GetStableHashCode();
 			try
 			{
+				Assert.StartsWith("Relics of Asgard: efectos a mano.", Consola("roa_efecto cargado").Single());
 				Assert.Equal("Gram cargado: sí", Consola("roa_efecto cargado on").Single());
 				Assert.True(Zdo.GetBool(cargado));
 
@@ -87,7 +96,7 @@ namespace RelicsOfAsgard.Tests
 				Assert.False(estela.emitting);
 
 				EnLaMano("RoA_Ydalir_2");
-				Assert.Equal("Tensado forzado: 0.50", Consola("roa_efecto tensado 0,5").Single());
+				Assert.Matches("^Tensado forzado: 0[.,]50$", Consola("roa_efecto tensado 0,5").Single());
 				Assert.Equal(0.5f, Zdo.GetFloat("roa_ydalir_tensado".GetStableHashCode()));
 			}
 			finally

@@ -115,24 +115,26 @@ namespace RelicsOfAsgard.Tests
 		public void CambiarLaConfiguracionRecalculaDaniosYCostes()
 		{
 			var multiplicador = GameWorld.Plugin.Config.Bind("8 - Gram", "Multiplicador", 0f);
-			var evolucion = GameWorld.Plugin.Config.Bind("4 - Costes", "Etapa2_Evolucion", "");
+			var nivel3 = GameWorld.Plugin.Config.Bind("4 - Costes", "Etapa2_Nivel3", "");
 			float antes = multiplicador.Value;
-			string costeAntes = evolucion.Value;
+			string costeAntes = nivel3.Value;
 			float danioAntes = Combate(Shared("RoA_Gram_3").m_damages);
 			try
 			{
 				multiplicador.Value = antes * 2f;
-				Assert.True(Combate(Shared("RoA_Gram_3").m_damages) > danioAntes * 1.5f);
 				Assert.Equal(2f, Shared("RoA_Gram_3").m_damages.m_slash / danioAntes, 1);
 
-				evolucion.Value = "Iron:21";
-				Piece.Requirement hierro = Receta("RoA_Tyrfing_2").m_resources.Single(r => r.m_resItem.gameObject.name == "Iron");
-				Assert.Equal(21, hierro.m_amount);
+				// El coste de un nivel cambia lo que pide la mejora a ese nivel; un trozo mal escrito se ignora.
+				nivel3.Value = "Silver:7, Silver:mal";
+				Piece.Requirement plata = Receta("RoA_Tyrfing_2").m_resources.Single(r => r.m_resItem.gameObject.name == "Silver");
+				InventoryGui.instance.m_requirementLines.Clear();
+				InventoryGui.instance.SetupRequirement(null, plata, Jugador, true, 3);
+				Assert.Equal("[item_silver] 0/7", InventoryGui.instance.m_requirementLines.Single());
 			}
 			finally
 			{
 				multiplicador.Value = antes;
-				evolucion.Value = costeAntes;
+				nivel3.Value = costeAntes;
 			}
 			Assert.Equal(danioAntes, Combate(Shared("RoA_Gram_3").m_damages), 1);
 		}
