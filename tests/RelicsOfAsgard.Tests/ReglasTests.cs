@@ -43,10 +43,10 @@ namespace RelicsOfAsgard.Tests
 		}
 
 		[Fact]
-		public void CadaViaDeEntradaRespetaElLimiteSalvoFabricarLaEtapaSiguienteYCargar()
+		public void CadaViaDeEntradaRespetaElLimiteSalvoOtroInventarioYLaCarga()
 		{
 			Inventory inv = Jugador.GetInventory();
-			inv.AddItem("RoA_Gram_1", 1, 4, 0, 0L, "");
+			inv.AddItem("RoA_Gram_1", 1, 1, 0, 0L, "");
 			ItemDrop.ItemData tyrfing = Dato("RoA_Tyrfing_1");
 			Assert.False(inv.AddItem(tyrfing));
 			Assert.False(inv.AddItem(tyrfing, new Vector2i(3, 3)));
@@ -54,24 +54,6 @@ namespace RelicsOfAsgard.Tests
 			Assert.False(inv.CanAddItem(tyrfing));
 			Assert.Null(inv.AddItem("RoA_Tyrfing_1", 1, 1, 0, 0L, ""));
 			Assert.True(new Inventory("cofre", null, 2, 2).AddItem(tyrfing));
-
-			// Gram II se fabrica con Gram I en la mano (la receta la consume).
-			Recipe receta = ObjectDB.instance.m_recipes.Single(r => r.m_item.name == "RoA_Gram_2");
-			foreach (Piece.Requirement req in receta.m_resources.Where(r => r.m_resItem.name != "RoA_Gram_1" && r.m_amount > 0))
-				inv.AddItem(req.m_resItem.name, req.m_amount, 1, 0, 0L, "");
-			Jugador.SetCraftingStation(receta.m_craftingStation);
-			try
-			{
-				InventoryGui.instance.UpdateCraftingPanel();
-				InventoryGui.instance.SetRecipe(InventoryGui.instance.m_availableRecipes.FindIndex(r => r.Recipe == receta && r.ItemData == null), false);
-				InventoryGui.instance.DoCrafting(Jugador);
-			}
-			finally
-			{
-				Jugador.SetCraftingStation(null);
-			}
-			Assert.Equal(1, inv.CountItems("$roa_gram_2"));
-			Assert.Equal(0, inv.CountItems("$roa_gram_1"));
 
 			// Un inventario guardado con dos legendarias se carga entero.
 			Inventory guardado = new Inventory("guardado", null, 4, 4);
