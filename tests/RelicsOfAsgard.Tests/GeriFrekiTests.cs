@@ -63,7 +63,7 @@ namespace RelicsOfAsgard.Tests
 		}
 
 		[Fact]
-		public void LosTajosEncadenadosAcelerannHastaElMaximoConFerocidadYSePierdenTrasLaVentana()
+		public void LosTajosEncadenadosAceleranHastaElMaximoConFerocidadYSePierdenTrasLaVentana()
 		{
 			// +5 % por tajo, para llegar al máximo (+15 %) con el aguante de cuatro tajos.
 			ConfigEntry<float> porGolpe = GameWorld.Plugin.Config.Bind("10 - GeriFreki", "VelocidadPorGolpe", 0f);

@@ -77,7 +77,9 @@ namespace RelicsOfAsgard.Tests
 			Assert.Equal(donde, jabali.transform.position);
 
 			// La etapa IV lo tiene 4 s; al romperse el hielo, daño y explosión de escarcha (3 m).
-			GameWorld.Seconds(4f);
+			GameWorld.Seconds(3.5f);
+			Assert.True(jabali.GetSEMan().HaveStatusEffect(Congelado));
+			GameWorld.Frames(25);
 			Assert.False(jabali.GetSEMan().HaveStatusEffect(Congelado));
 			Assert.True(jabali.GetHealth() < tras);
 			Assert.True(vecino.GetHealth() < 40f);
@@ -138,7 +140,7 @@ namespace RelicsOfAsgard.Tests
 			Empunar("RoA_Hrimnir_1");
 			Character jabali = Enemigo("Boar", 6f);
 			Animator animador = jabali.GetComponentInChildren<Animator>();
-			Pulsar(30);
+			Pulsar(35);
 			Assert.Equal(0f, animador.speed);
 
 			GameWorld.Seconds(1.5f);
