@@ -1,5 +1,5 @@
 // Stand-in for the game's start: builds a small world (made-up items, materials, stations,
-// projectiles, creatures, the start temple and the Player prefab), loads the plug-in as BepInEx
+// projectiles, creatures, a bird, the start temple and the Player prefab), loads the plug-in as BepInEx
 // does and lets the game's objects wake in the game's order. The tests use it too.
 using System;
 using System.Collections.Generic;
@@ -137,6 +137,12 @@ namespace Host
 			Creature("Eikthyr", "$enemy_eikthyr", 500f, true);
 			PlayerPrefab();
 
+			// A bird of the sky, as the game's crows: Gungnir's ravens are copied from it.
+			GameObject crow = Prefab("Crow");
+			crow.AddComponent<ZNetView>();
+			crow.AddComponent<SphereCollider>();
+			Box(crow.transform, "body", new Vector3(0.3f, 0.2f, 0.5f)).AddComponent<Animator>();
+
 			GameObject oak = Prefab("Oak1");
 			Box(oak.transform, "trunk", new Vector3(1f, 8f, 1f));
 			// The game's effects that the mod's events name: particles, or a sound that plays once.
@@ -262,7 +268,9 @@ namespace Host
 		{
 			GameObject go = Prefab(id);
 			go.AddComponent<ZNetView>();
-			go.AddComponent<CapsuleCollider>().height = 1.5f;
+			CapsuleCollider body = go.AddComponent<CapsuleCollider>();
+			body.height = 1.5f;
+			body.center = new Vector3(0f, 0.75f, 0f);
 			Humanoid c = go.AddComponent<Humanoid>();
 			c.m_name = name;
 			c.m_health = health;

@@ -3,7 +3,7 @@
 // character's physics step advances at the animator's speed: the hit (OnAttackTrigger) comes at
 // TriggerTime and the attack ends at DoneTime. A melee hit (DoMeleeAttack) damages the enemies
 // within m_attackRange and m_attackAngle in front; a projectile attack makes its projectiles
-// (Projectile.Setup); a thrown weapon (or an attack with m_consumeItem) is then used up (ConsumeItem).
+// (Projectile.Setup); an attack with m_consumeItem (a throw) then uses the weapon up (ConsumeItem).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -99,8 +99,7 @@ public class Attack
 		if (m_character == null || m_character.IsDead()) return;
 		if (m_attackType == AttackType.Horizontal || m_attackType == AttackType.Vertical) DoMeleeAttack();
 		else if (m_attackType == AttackType.Projectile) ProjectileAttackTriggered();
-		// A weapon thrown (a projectile attack with no ammo) leaves the hand with the throw.
-		if (m_consumeItem || (m_attackType == AttackType.Projectile && string.IsNullOrEmpty(m_weapon.m_shared.m_ammoType))) ConsumeItem();
+		if (m_consumeItem) ConsumeItem();
 	}
 
 	/// <summary>Hits every enemy whose body comes within m_attackRange of the attacker and within
