@@ -282,7 +282,9 @@ namespace Host
 		{
 			GameObject go = Prefab("Player");
 			go.AddComponent<ZNetView>();
-			go.AddComponent<CapsuleCollider>().height = 1.8f;
+			CapsuleCollider capsule = go.AddComponent<CapsuleCollider>();
+			capsule.height = 1.8f;
+			capsule.center = new Vector3(0f, 0.9f, 0f);
 			Transform visual = new GameObject("Visual").transform;
 			visual.SetParent(go.transform, false);
 			visual.gameObject.AddComponent<Animator>();
