@@ -9,11 +9,6 @@ namespace RelicsOfAsgard.Tests
 	public class GeriFrekiTests : EnElMundo
 	{
 		// Cada prueba empieza descansada: cada tajo pide aguante.
-		public GeriFrekiTests()
-		{
-			for (int i = 0; i < 200 && Jugador.GetStamina() < Jugador.m_baseStamina; i++) GameWorld.Frames(5);
-		}
-
 		/// <summary>Un tajo con el clic izquierdo; espera lo que tarda el ataque (y la pausa del golpe) en acabar.</summary>
 		static void Golpear(int veces = 1, int fotogramas = 40)
 		{

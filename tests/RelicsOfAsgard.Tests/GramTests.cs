@@ -12,11 +12,6 @@ namespace RelicsOfAsgard.Tests
 		static readonly KeyCode[] Teclas = { KeyCode.Mouse0, KeyCode.Mouse1, KeyCode.Mouse2, KeyCode.D, KeyCode.LeftShift };
 
 		// Cada prueba empieza descansada: los ataques y bloqueos piden aguante.
-		public GramTests()
-		{
-			for (int i = 0; i < 200 && Jugador.GetStamina() < Jugador.m_baseStamina; i++) GameWorld.Frames(5);
-		}
-
 		// Suelta las teclas y deja acabar el ataque en curso.
 		public void Dispose()
 		{

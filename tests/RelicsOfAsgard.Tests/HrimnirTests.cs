@@ -22,7 +22,6 @@ namespace RelicsOfAsgard.Tests
 		readonly Quaternion _posturaHombro, _posturaCodo;
 		public HrimnirTests()
 		{
-			for (int i = 0; i < 200 && Jugador.GetStamina() < Jugador.m_baseStamina; i++) GameWorld.Frames(5);
 			_recarga = Ajuste("Recarga").Value;
 			Ajuste("Recarga").Value = 2f;
 			_hombro = Jugador.transform.Find("Visual/RightArm");

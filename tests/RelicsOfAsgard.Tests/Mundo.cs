@@ -1,5 +1,5 @@
 // Test helpers: one world per test run (the plug-in, its patches and the game's singletons are
-// process-wide, as in the game); each test starts with the player alone, healthy and empty-handed.
+// process-wide, as in the game); each test starts with the player alone, healthy, rested and empty-handed.
 using System.Collections.Generic;
 using System.Linq;
 using Host;
@@ -24,6 +24,8 @@ namespace RelicsOfAsgard.Tests
 			}
 			Jugador.SetHealth(Jugador.GetMaxHealth());
 			GameWorld.Frames(2);
+			// Rested: every swing and block costs stamina.
+			for (int i = 0; i < 200 && Jugador.GetStamina() < Jugador.m_baseStamina; i++) GameWorld.Frames(5);
 		}
 
 		protected static Player Jugador => GameWorld.Player;

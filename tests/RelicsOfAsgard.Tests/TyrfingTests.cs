@@ -8,11 +8,6 @@ namespace RelicsOfAsgard.Tests
 	public class TyrfingTests : EnElMundo, IDisposable
 	{
 		// Cada prueba empieza descansada: cada tajo pide aguante.
-		public TyrfingTests()
-		{
-			for (int i = 0; i < 200 && Jugador.GetStamina() < Jugador.m_baseStamina; i++) GameWorld.Frames(5);
-		}
-
 		public void Dispose() => Input.SetKey(KeyCode.Mouse0, false);
 
 		// Un tajo con el clic izquierdo, hasta que acaba el ataque.
