@@ -7,6 +7,8 @@ namespace Host
 		public static void Main()
 		{
 			GameWorld.Start();
+			// The world settles before the player types (the server places missing shrines after a few seconds).
+			GameWorld.Seconds(10f);
 			string line;
 			while ((line = System.Console.In.ReadLine()) != null)
 			{
