@@ -244,6 +244,7 @@ namespace Host
 				m_projectileVel = 40f,
 				m_projectileVelMin = 10f,
 				m_bowDraw = kind == "Bow",
+				m_drawAnimationState = kind == "Bow" ? "bow_aim" : "",
 				m_drawDurationMin = 1f,
 			};
 			s.m_secondaryAttack = new Attack
@@ -289,7 +290,7 @@ namespace Host
 			visual.SetParent(go.transform, false);
 			visual.gameObject.AddComponent<Animator>();
 			visual.gameObject.AddComponent<CharacterAnimEvent>();
-			go.AddComponent<ZSyncAnimation>();
+			go.AddComponent<ZSyncAnimation>().m_syncBools = new List<string> { "blocking", "bow_aim", "crouching", "equipping" };
 			go.AddComponent<Skills>();
 			go.AddComponent<PlayerController>();
 			Transform body = Box(visual, "body", new Vector3(0.6f, 1.8f, 0.4f)).transform;
