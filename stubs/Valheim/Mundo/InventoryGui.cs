@@ -46,17 +46,6 @@ public class InventoryGui : MonoBehaviour
 
 	public static bool IsVisible() => instance != null && instance.m_visible;
 
-	public void Show(Container container)
-	{
-		m_visible = true;
-		UpdateCraftingPanel();
-	}
-
-	public void Hide()
-	{
-		m_visible = false;
-	}
-
 	// Lists what the local player can make at the current station (recipes whose materials it
 	// knows), then the upgrades of the items it carries.
 	public void UpdateCraftingPanel()

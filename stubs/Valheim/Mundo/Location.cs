@@ -25,20 +25,6 @@ public class LocationProxy : MonoBehaviour
 		SpawnLocation();
 	}
 
-	public void SetLocation(string location, int seed, bool spawnNow)
-	{
-		if (m_nview == null || !m_nview.IsValid())
-		{
-			return;
-		}
-		m_nview.GetZDO().Set(ZDOVars.s_location, location.GetStableHashCode());
-		m_nview.GetZDO().Set(ZDOVars.s_seed, seed);
-		if (spawnNow)
-		{
-			SpawnLocation();
-		}
-	}
-
 	// Builds, under this object, the location's parts that carry no ZNetView.
 	public bool SpawnLocation()
 	{

@@ -6,20 +6,7 @@ public class Minimap : MonoBehaviour
 {
 	public enum PinType
 	{
-		Icon0,
-		Icon1,
-		Icon2,
-		Icon3,
-		Death,
-		Bed,
-		Icon4,
-		Shout,
-		None,
-		Boss,
-		Player,
-		RandomEvent,
-		Ping,
-		EventArea
+		Boss = 9
 	}
 
 	public class PinData

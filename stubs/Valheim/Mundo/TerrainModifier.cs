@@ -6,11 +6,7 @@ public class TerrainModifier : MonoBehaviour
 {
 	public enum PaintType
 	{
-		Dirt,
-		Cultivate,
-		Paved,
-		Reset,
-		ClearVegetation
+		ClearVegetation = 4
 	}
 
 	public bool m_playerModifiction;

@@ -52,8 +52,6 @@ public struct Vector2i : IEquatable<Vector2i>
 	public bool Equals(Vector2i other) => x == other.x && y == other.y;
 	public override bool Equals(object obj) => obj is Vector2i other && Equals(other);
 	public override int GetHashCode() => x * 397 ^ y;
-	public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-	public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
 	public override string ToString() => "(" + x + ", " + y + ")";
 }
 
@@ -82,5 +80,4 @@ public static class ZLog
 {
 	public static void Log(object o) => System.Console.Out.WriteLine(o);
 	public static void LogWarning(object o) => System.Console.Out.WriteLine("Warning: " + o);
-	public static void LogError(object o) => System.Console.Out.WriteLine("Error: " + o);
 }

@@ -46,9 +46,7 @@ public class TextViewer : MonoBehaviour
 {
 	public enum Style
 	{
-		Rune,
-		Intro,
-		Raven
+		Rune
 	}
 
 	public static TextViewer instance;

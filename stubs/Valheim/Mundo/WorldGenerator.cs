@@ -53,15 +53,8 @@ public class Heightmap : MonoBehaviour
 {
 	public enum Biome
 	{
-		None = 0,
 		Meadows = 1,
-		Swamp = 2,
-		Mountain = 4,
 		BlackForest = 8,
-		Plains = 16,
-		AshLands = 32,
-		DeepNorth = 64,
-		Ocean = 256,
-		Mistlands = 512
+		Ocean = 256
 	}
 }

@@ -21,8 +21,6 @@ public struct ZDOID : IEquatable<ZDOID>
 	public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
 	public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
 	public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
-	public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-	public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
 	public override string ToString() => UserID + ":" + ID;
 }
 
@@ -30,10 +28,7 @@ public class ZDO
 {
 	public enum ObjectType
 	{
-		Default,
-		Prioritized,
-		Solid,
-		Terrain
+		Default
 	}
 
 	public ZDOID m_uid;

@@ -31,7 +31,5 @@ public class ZNet : MonoBehaviour
 
 	public bool IsServer() => true;
 
-	public bool IsDedicated() => false;
-
 	public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
 }

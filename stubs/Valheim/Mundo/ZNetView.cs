@@ -5,8 +5,6 @@ using UnityEngine;
 
 public class ZNetView : MonoBehaviour
 {
-	public static long Everybody = 0L;
-
 	// Set while a copy is made only for its data (Inventory.AddItem by name): it gets no ZDO.
 	public static bool m_forceDisableInit;
 

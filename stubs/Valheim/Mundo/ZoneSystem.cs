@@ -15,8 +15,7 @@ public class ZoneSystem : MonoBehaviour
 	public enum SpawnMode
 	{
 		Full,
-		Client,
-		Ghost
+		Ghost = 2
 	}
 
 	[Serializable]

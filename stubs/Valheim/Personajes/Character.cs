@@ -8,7 +8,7 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
-	public enum Faction { Players, AnimalsVeg, ForestMonsters, Boss }
+	public enum Faction { Players, ForestMonsters = 2 }
 
 	private const float StaggerDuration = 1f;
 	private static readonly List<Character> s_characters = new List<Character>();
@@ -75,11 +75,6 @@ public class Character : MonoBehaviour
 	// ------------------------------------------------------------------ movement
 
 	public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
-
-	public void SetLookDir(Vector3 dir)
-	{
-		if (dir.sqrMagnitude > 0.0001f) m_lookDir = dir.normalized;
-	}
 
 	/// <summary>Where ranged attacks aim: the look direction.</summary>
 	public Vector3 GetAimDir(Vector3 fromPoint) => m_lookDir.sqrMagnitude > 0.0001f ? m_lookDir.normalized : transform.forward;

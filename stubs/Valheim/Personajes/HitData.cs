@@ -35,7 +35,7 @@ public class HitData
 		public float GetTotalStaggerDamage() => m_blunt + m_slash + m_pierce + m_lightning;
 	}
 
-	public enum HitType { Undefined, EnemyHit, PlayerHit }
+	public enum HitType { EnemyHit = 1, PlayerHit }
 
 	public DamageTypes m_damage;
 	public bool m_dodgeable;

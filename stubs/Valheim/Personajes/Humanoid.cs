@@ -115,8 +115,6 @@ public class Humanoid : Character
 		return null;
 	}
 
-	public ItemDrop.ItemData GetRightItem() => m_rightItem;
-	public ItemDrop.ItemData GetLeftItem() => m_leftItem;
 	public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
 	public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem || item == m_ammoItem);
 

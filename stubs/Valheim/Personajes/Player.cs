@@ -42,7 +42,6 @@ public class Player : Humanoid
 		if (m_localPlayer == this) m_localPlayer = null;
 	}
 
-	public void SetLocalPlayer() => m_localPlayer = this;
 	public override bool IsPlayer() => true;
 	public long GetPlayerID() => IsOwner() ? m_nview.GetZDO().GetLong(ZDOVars.s_playerID, 0L) : 0L;
 	public string GetPlayerName() => IsOwner() ? m_nview.GetZDO().GetString(ZDOVars.s_playerName, "...") : "...";

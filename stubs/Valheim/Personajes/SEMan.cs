@@ -44,7 +44,6 @@ public class SEMan
 
 	public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.Find(se => se.NameHash() == nameHash);
 	public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
-	public bool RemoveStatusEffect(int nameHash, bool quiet = false) => RemoveStatusEffect(GetStatusEffect(nameHash), quiet);
 
 	public bool RemoveStatusEffect(StatusEffect se, bool quiet = false)
 	{
