@@ -1,10 +1,9 @@
-// Stand-in for BepInEx's BaseUnityPlugin and PluginInfo: the plug-in component with its .cfg and
-// log source, made from the class's [BepInPlugin] attribute.
+// Stand-in for BepInEx's BaseUnityPlugin and PluginInfo: the plug-in component with its .cfg,
+// made from the class's [BepInPlugin] attribute.
 using System;
 using System.IO;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using UnityEngine;
 
 namespace BepInEx
@@ -21,7 +20,6 @@ namespace BepInEx
     {
         private PluginInfo _info;
         private ConfigFile _config;
-        private ManualLogSource _logger;
 
         protected BaseUnityPlugin()
         {
@@ -54,7 +52,5 @@ namespace BepInEx
                 return _config;
             }
         }
-
-        protected ManualLogSource Logger => _logger ??= BepInEx.Logging.Logger.CreateLogSource(Info.Metadata.Name);
     }
 }

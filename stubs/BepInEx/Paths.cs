@@ -11,7 +11,5 @@ namespace BepInEx
 
         /// <summary>Where the plug-ins' .cfg files and the files commands write go.</summary>
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
     }
 }

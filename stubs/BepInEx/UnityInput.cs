@@ -7,7 +7,6 @@ namespace BepInEx
     {
         bool GetKey(KeyCode key);
         bool GetKeyDown(KeyCode key);
-        bool GetKeyUp(KeyCode key);
     }
 
     public static class UnityInput
@@ -18,7 +17,6 @@ namespace BepInEx
         {
             public bool GetKey(KeyCode key) => Input.GetKey(key);
             public bool GetKeyDown(KeyCode key) => Input.GetKeyDown(key);
-            public bool GetKeyUp(KeyCode key) => Input.GetKeyUp(key);
         }
     }
 }

@@ -1,5 +1,4 @@
-// Stand-in for BepInEx's KeyboardShortcut: a main key with held modifiers, checked against
-// UnityInput.
+// Stand-in for BepInEx's KeyboardShortcut: a main key with held modifiers.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,22 +23,6 @@ namespace BepInEx.Configuration
         public KeyCode MainKey => _allKeys != null && _allKeys.Length > 0 ? _allKeys[0] : KeyCode.None;
 
         public IEnumerable<KeyCode> Modifiers => _allKeys?.Skip(1) ?? Enumerable.Empty<KeyCode>();
-
-        /// <summary>The main key went down this frame while every modifier is held.</summary>
-        public bool IsDown() => MainKey != KeyCode.None && UnityInput.Current.GetKeyDown(MainKey) && ModificadoresPulsados();
-
-        /// <summary>The main key and every modifier are held.</summary>
-        public bool IsPressed() => MainKey != KeyCode.None && UnityInput.Current.GetKey(MainKey) && ModificadoresPulsados();
-
-        /// <summary>The main key went up this frame while every modifier is held.</summary>
-        public bool IsUp() => MainKey != KeyCode.None && UnityInput.Current.GetKeyUp(MainKey) && ModificadoresPulsados();
-
-        private bool ModificadoresPulsados()
-        {
-            foreach (KeyCode m in Modifiers)
-                if (!UnityInput.Current.GetKey(m)) return false;
-            return true;
-        }
 
         /// <summary>"Main + Modifier + ...", as the .cfg holds it.</summary>
         public string Serialize() => string.Join(" + ", (_allKeys ?? new[] { KeyCode.None }).Select(k => k.ToString()));

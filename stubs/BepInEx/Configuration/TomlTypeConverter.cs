@@ -33,8 +33,6 @@ namespace BepInEx.Configuration
             throw new InvalidOperationException($"Cannot convert from type {valueType}");
         }
 
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
-
         public static object ConvertToValue(string value, Type valueType)
         {
             if (value == null) throw new ArgumentNullException(nameof(value));

@@ -1,7 +1,6 @@
 // Stand-in for Valheim's ItemDrop: an item lying in the world, and the item data (ItemData,
 // SharedData) that inventories hold. The shared data is common to every copy of one item.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
