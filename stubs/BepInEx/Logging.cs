@@ -9,8 +9,7 @@ namespace BepInEx.Logging
     {
         Error = 2,
         Warning = 4,
-        Info = 16,
-        Debug = 32
+        Info = 16
     }
 
     /// <summary>A named source of log lines.</summary>
@@ -32,7 +31,6 @@ namespace BepInEx.Logging
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     public static class Logger

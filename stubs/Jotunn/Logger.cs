@@ -12,7 +12,7 @@ namespace Jotunn
 {
     public static class Logger
     {
-        internal enum Nivel { Error, Warning, Info, Debug }
+        internal enum Nivel { Error, Warning, Info }
 
         private static readonly Dictionary<string, ManualLogSource> _fuentes = new Dictionary<string, ManualLogSource>();
         private static readonly Dictionary<Assembly, string> _nombres = new Dictionary<Assembly, string>();
@@ -20,7 +20,6 @@ namespace Jotunn
         public static void LogError(object data) => Log(Nivel.Error, Llamante(), data);
         public static void LogWarning(object data) => Log(Nivel.Warning, Llamante(), data);
         public static void LogInfo(object data) => Log(Nivel.Info, Llamante(), data);
-        public static void LogDebug(object data) => Log(Nivel.Debug, Llamante(), data);
 
         internal static void Log(Nivel nivel, string fuente, object data)
         {
@@ -31,7 +30,6 @@ namespace Jotunn
                 case Nivel.Error: log.LogError(data); break;
                 case Nivel.Warning: log.LogWarning(data); break;
                 case Nivel.Info: log.LogInfo(data); break;
-                default: log.LogDebug(data); break;
             }
         }
 

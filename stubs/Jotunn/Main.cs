@@ -12,7 +12,6 @@ namespace Jotunn
     {
         public const string ModGuid = "com.jotunn.jotunn";
         public const string ModName = "Jotunn";
-        public const string Version = "2.0.0";
 
         private static Harmony _harmony;
         private static GameObject _rootObject;

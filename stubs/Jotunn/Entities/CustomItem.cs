@@ -12,7 +12,6 @@ namespace Jotunn.Entities
         public ItemDrop ItemDrop { get; }
         /// <summary>Null when the config names no station and no material.</summary>
         public CustomRecipe Recipe { get; set; }
-        public bool FixReference { get; set; }
 
         /// <summary>Clones the game's prefab <paramref name="basePrefabName"/> under the name
         /// <paramref name="name"/>; the game's prefabs must exist already (PrefabManager.OnVanillaPrefabsAvailable).</summary>

@@ -16,18 +16,6 @@ namespace Jotunn.Entities
         public IReadOnlyDictionary<string, string> GetTranslations(string language) =>
             _traducciones.TryGetValue(language, out var tabla) ? tabla : new Dictionary<string, string>();
 
-        public void AddTranslation(string language, string token, string translation)
-        {
-            Agregar(language, token, translation);
-            LocalizationManager.Instance.Aplicar();
-        }
-
-        public void AddTranslation(string language, Dictionary<string, string> translations)
-        {
-            foreach (var kv in translations) Agregar(language, kv.Key, kv.Value);
-            LocalizationManager.Instance.Aplicar();
-        }
-
         private void Agregar(string language, string token, string translation)
         {
             if (string.IsNullOrEmpty(language) || string.IsNullOrEmpty(token)) return;

@@ -14,7 +14,7 @@ namespace Jotunn.Entities
         public string Name => Prefab ? Prefab.name : null;
         public bool FixReference { get; set; }
 
-        /// <summary>The prefab should be an inactive copy (ZoneManager.CreateLocationContainer).</summary>
+        /// <summary>The prefab should be inactive (ZoneManager.CreateLocationContainer).</summary>
         public CustomLocation(GameObject exteriorPrefab, bool fixReference, LocationConfig locationConfig)
         {
             Prefab = exteriorPrefab;

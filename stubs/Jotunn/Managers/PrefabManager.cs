@@ -92,8 +92,6 @@ namespace Jotunn.Managers
             }
         }
 
-        public void AddPrefab(GameObject prefab) => AddPrefab(new CustomPrefab(prefab, false));
-
         /// <summary>Keeps the mod's prefab for ZNetScene; one name is taken once.</summary>
         public void AddPrefab(CustomPrefab customPrefab)
         {

@@ -6,7 +6,6 @@ using System.Linq;
 using HarmonyLib;
 using Jotunn.Entities;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace Jotunn.Managers
 {
@@ -49,23 +48,6 @@ namespace Jotunn.Managers
             var contenedor = new GameObject(name);
             contenedor.transform.SetParent(LocationContainer.transform, false);
             return contenedor;
-        }
-
-        /// <summary>An inactive copy of <paramref name="gameObject"/>, with the same name.</summary>
-        public GameObject CreateLocationContainer(GameObject gameObject)
-        {
-            bool antes = ZNetView.m_forceDisableInit;
-            ZNetView.m_forceDisableInit = true;
-            try
-            {
-                GameObject copia = Object.Instantiate(gameObject, LocationContainer.transform);
-                copia.name = gameObject.name;
-                return copia;
-            }
-            finally
-            {
-                ZNetView.m_forceDisableInit = antes;
-            }
         }
 
         /// <summary>Keeps the location for ZoneSystem; a name is taken once.</summary>

@@ -6,17 +6,12 @@ namespace Jotunn.Utils
 {
     public enum CompatibilityLevel
     {
-        NotEnforced,
-        VersionCheckOnly,
-        EveryoneMustHaveMod
+        EveryoneMustHaveMod = 2
     }
 
     public enum VersionStrictness
     {
-        None,
-        Major,
-        Minor,
-        Patch
+        Minor = 2
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
