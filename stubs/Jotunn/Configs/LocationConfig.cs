@@ -27,17 +27,9 @@ namespace Jotunn.Configs
             m_biome = Biome,
             m_quantity = Quantity,
             m_prioritized = Priotized,
-            m_unique = Unique,
             m_exteriorRadius = ExteriorRadius,
-            m_clearArea = ClearArea,
-            m_minDistance = MinDistance,
-            m_maxDistance = MaxDistance,
-            m_minAltitude = MinAltitude,
-            m_maxAltitude = MaxAltitude,
-            m_maxTerrainDelta = MaxTerrainDelta,
             m_randomRotation = RandomRotation,
-            m_group = Group,
-            m_minDistanceFromSimilar = MinDistanceFromSimilar
+            m_group = Group
         };
     }
 }

@@ -8,7 +8,6 @@ namespace Jotunn.Configs
         public string Item { get; set; }
         public int Amount { get; set; } = 1;
         public int AmountPerLevel { get; set; }
-        public bool Recover { get; set; }
 
         public RequirementConfig() { }
 
@@ -17,15 +16,13 @@ namespace Jotunn.Configs
             Item = item;
             Amount = amount;
             AmountPerLevel = amountPerLevel;
-            Recover = recover;
         }
 
         /// <summary>The game's requirement; its item is found when the recipe is registered.</summary>
         internal Piece.Requirement GetRequirement() => new Piece.Requirement
         {
             m_amount = Amount,
-            m_amountPerLevel = AmountPerLevel,
-            m_recover = Recover
+            m_amountPerLevel = AmountPerLevel
         };
     }
 }

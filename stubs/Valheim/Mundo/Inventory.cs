@@ -8,7 +8,6 @@ public class Inventory
 {
 	private const int SaveVersion = 1;
 
-	public string m_name = "";
 	public int m_width = 4;
 	public int m_height = 4;
 	public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
@@ -16,7 +15,6 @@ public class Inventory
 
 	public Inventory(string name, Sprite bkg, int w, int h)
 	{
-		m_name = name;
 		m_width = w;
 		m_height = h;
 	}

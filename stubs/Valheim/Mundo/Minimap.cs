@@ -14,9 +14,6 @@ public class Minimap : MonoBehaviour
 		public string m_name;
 		public PinType m_type;
 		public Vector3 m_pos;
-		public bool m_save;
-		public bool m_checked;
-		public long m_ownerID;
 	}
 
 	public static Minimap instance;
@@ -38,7 +35,7 @@ public class Minimap : MonoBehaviour
 
 	public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L)
 	{
-		PinData pin = new PinData { m_name = name, m_type = type, m_pos = pos, m_save = save, m_checked = isChecked, m_ownerID = ownerID };
+		PinData pin = new PinData { m_name = name, m_type = type, m_pos = pos };
 		m_pins.Add(pin);
 		return pin;
 	}

@@ -10,7 +10,6 @@ public class Piece : MonoBehaviour
 		public ItemDrop m_resItem;
 		public int m_amount = 1;
 		public int m_amountPerLevel = 1;
-		public bool m_recover = true;
 
 		// Level 1 asks for m_amount; each upgrade to a level asks for m_amountPerLevel per level above the first.
 		public int GetAmount(int qualityLevel)

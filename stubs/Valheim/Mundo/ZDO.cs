@@ -44,9 +44,6 @@ public class ZDO
 	private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
 	private readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
 
-	public bool Persistent { get; set; }
-	public ObjectType Type { get; set; }
-
 	public ZDO(ZDOID id, Vector3 position, int prefab)
 	{
 		m_uid = id;

@@ -21,8 +21,6 @@ public class ZNetView : MonoBehaviour
 			return;
 		}
 		m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject.name).GetStableHashCode());
-		m_zdo.Persistent = m_persistent;
-		m_zdo.Type = m_type;
 		if (ZNetScene.instance != null)
 		{
 			ZNetScene.instance.AddInstance(m_zdo, this);

@@ -29,18 +29,10 @@ public class ZoneSystem : MonoBehaviour
 		public int m_quantity;
 		public bool m_prioritized;
 		public bool m_centerFirst;
-		public bool m_unique;
 		public string m_group = "";
-		public float m_minDistanceFromSimilar;
 		public float m_maxDistanceFromSimilar;
 		public bool m_randomRotation = true;
 		public float m_exteriorRadius = 10f;
-		public bool m_clearArea;
-		public float m_maxTerrainDelta = 2f;
-		public float m_minDistance;
-		public float m_maxDistance;
-		public float m_minAltitude = -1000f;
-		public float m_maxAltitude = 1000f;
 	}
 
 	public struct LocationInstance

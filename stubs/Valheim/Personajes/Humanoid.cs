@@ -12,7 +12,6 @@ public class Humanoid : Character
 	public float m_blockStaminaDrain = 10f;
 
 	[NonSerialized] public Attack m_currentAttack;
-	[NonSerialized] public bool m_currentAttackIsSecondary;
 	/// <summary>Seconds the block has been held; -1 while not blocking.</summary>
 	[NonSerialized] public float m_blockTimer = -1f;
 	/// <summary>Seconds the bow has been drawn; 0 while not drawing.</summary>
@@ -53,7 +52,6 @@ public class Humanoid : Character
 		Attack attack = template.Clone();
 		if (!attack.Start(this, m_zanim, m_animEvent, weapon, GetAttackDrawPercentage())) return false;
 		m_currentAttack = attack;
-		m_currentAttackIsSecondary = secondaryAttack;
 		m_lastCombatTimer = 0f;
 		return true;
 	}

@@ -21,7 +21,6 @@ public class Projectile : MonoBehaviour
 	public float m_gravity;
 	public float m_drag;
 	public float m_rayRadius;
-	public float m_hitNoise = 50f;
 	public bool m_stayAfterHitStatic;
 	public bool m_stayAfterHitDynamic;
 	public bool m_attachToClosestBone;
@@ -51,7 +50,6 @@ public class Projectile : MonoBehaviour
 	{
 		m_owner = owner;
 		m_vel = velocity;
-		if (hitNoise >= 0f) m_hitNoise = hitNoise;
 		if (hitData != null)
 		{
 			m_damage = hitData.m_damage;
