@@ -30,11 +30,6 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; protected set; }
-
-        public BepInDependency(string DependencyGUID)
-        {
-            this.DependencyGUID = DependencyGUID;
-        }
+        public BepInDependency(string DependencyGUID) { }
     }
 }

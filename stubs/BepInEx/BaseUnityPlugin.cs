@@ -11,9 +11,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-        /// <summary>Path of the plug-in's assembly.</summary>
-        public string Location { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -35,7 +32,7 @@ namespace BepInEx
                     BepInPlugin metadata = BepInPlugin.FromType(GetType());
                     if (metadata == null)
                         throw new InvalidOperationException("Plugin " + GetType().FullName + " has no BepInPlugin attribute.");
-                    _info = new PluginInfo { Metadata = metadata, Instance = this, Location = GetType().Assembly.Location };
+                    _info = new PluginInfo { Metadata = metadata };
                     Chainloader.PluginInfos[metadata.GUID] = _info;
                 }
                 return _info;

@@ -6,13 +6,6 @@ namespace BepInEx.Configuration
 {
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
         /// <summary>The nearest acceptable value.</summary>
         public abstract object Clamp(object value);
         /// <summary>The line written above the setting in the .cfg.</summary>
@@ -24,7 +17,7 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue == null || minValue == null) throw new ArgumentNullException(maxValue == null ? nameof(maxValue) : nameof(minValue));
             if (minValue.CompareTo(maxValue) >= 0) throw new ArgumentException("minValue has to be lower than maxValue");

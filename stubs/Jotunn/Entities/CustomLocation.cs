@@ -9,17 +9,13 @@ namespace Jotunn.Entities
     public class CustomLocation
     {
         public GameObject Prefab { get; }
-        public Location Location { get; }
         public ZoneSystem.ZoneLocation ZoneLocation { get; }
         public string Name => Prefab ? Prefab.name : null;
-        public bool FixReference { get; set; }
 
         /// <summary>The prefab should be inactive (ZoneManager.CreateLocationContainer).</summary>
         public CustomLocation(GameObject exteriorPrefab, bool fixReference, LocationConfig locationConfig)
         {
             Prefab = exteriorPrefab;
-            FixReference = fixReference;
-            Location = exteriorPrefab ? exteriorPrefab.GetComponent<Location>() : null;
             ZoneLocation = (locationConfig ?? new LocationConfig()).GetZoneLocation();
             if (!exteriorPrefab) return;
             ZoneLocation.m_prefabName = exteriorPrefab.name;

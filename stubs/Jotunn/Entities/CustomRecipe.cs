@@ -11,7 +11,6 @@ namespace Jotunn.Entities
     public class CustomRecipe
     {
         public Recipe Recipe { get; }
-        public bool FixReference { get; set; }
 
         private readonly string _estacion;
         /// <summary>Each requirement with the prefab name of its material; the game's Requirement
@@ -32,7 +31,6 @@ namespace Jotunn.Entities
                 .Select(r => new KeyValuePair<Piece.Requirement, string>(r.GetRequirement(), r.Item))
                 .ToList();
             Recipe.m_resources = _materiales.Select(kv => kv.Key).ToArray();
-            FixReference = true;
         }
 
         /// <summary>Points the recipe at the station and the materials' items that the game has now.

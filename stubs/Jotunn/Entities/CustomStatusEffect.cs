@@ -5,12 +5,10 @@ namespace Jotunn.Entities
     public class CustomStatusEffect
     {
         public StatusEffect StatusEffect { get; }
-        public bool FixReference { get; set; }
 
         public CustomStatusEffect(StatusEffect statusEffect, bool fixReference)
         {
             StatusEffect = statusEffect;
-            FixReference = fixReference;
         }
 
         public bool IsValid() => StatusEffect;
