@@ -36,8 +36,6 @@ namespace BepInEx.Configuration
             return teclas.Length == 0 ? Empty : new KeyboardShortcut(teclas[0], teclas.Skip(1).ToArray());
         }
 
-        public override string ToString() => MainKey == KeyCode.None ? "Not set" : string.Join(" + ", Modifiers.Select(k => k.ToString()).Concat(new[] { MainKey.ToString() }));
-
         public bool Equals(KeyboardShortcut other) => MainKey == other.MainKey && Modifiers.SequenceEqual(other.Modifiers);
 
         public override bool Equals(object obj) => obj is KeyboardShortcut k && Equals(k);

@@ -64,7 +64,5 @@ namespace Jotunn.Entities
             }
             Recipe.m_resources = requisitos.ToArray();
         }
-
-        public override string ToString() => Recipe ? Recipe.name : "(no recipe)";
     }
 }

@@ -36,7 +36,7 @@ public static class Utils
 }
 
 [Serializable]
-public struct Vector2i : IEquatable<Vector2i>
+public struct Vector2i
 {
 	public int x;
 	public int y;
@@ -48,11 +48,6 @@ public struct Vector2i : IEquatable<Vector2i>
 		this.x = x;
 		this.y = y;
 	}
-
-	public bool Equals(Vector2i other) => x == other.x && y == other.y;
-	public override bool Equals(object obj) => obj is Vector2i other && Equals(other);
-	public override int GetHashCode() => x * 397 ^ y;
-	public override string ToString() => "(" + x + ", " + y + ")";
 }
 
 [Serializable]

@@ -21,7 +21,6 @@ public struct ZDOID : IEquatable<ZDOID>
 	public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
 	public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
 	public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
-	public override string ToString() => UserID + ":" + ID;
 }
 
 public class ZDO
@@ -88,8 +87,6 @@ public class ZDO
 	public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
 	public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
 	public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-
-	public override string ToString() => m_uid.ToString();
 }
 
 // The hashes of the ZDO keys that the game and the mod share.
