@@ -9,8 +9,6 @@ namespace Jotunn.Configs
         public int Amount { get; set; } = 1;
         public int AmountPerLevel { get; set; }
 
-        public RequirementConfig() { }
-
         public RequirementConfig(string item, int amount, int amountPerLevel = 0, bool recover = false)
         {
             Item = item;
