@@ -20,7 +20,7 @@ namespace Jotunn.Configs
         public string Group { get; set; } = string.Empty;
         public float MinDistanceFromSimilar { get; set; }
 
-        /// <summary>The game's location entry for the prefab, with these settings.</summary>
+        /// <summary>The game's location entry for the prefab, with the settings the game reads.</summary>
         internal ZoneSystem.ZoneLocation GetZoneLocation() => new ZoneSystem.ZoneLocation
         {
             m_enable = true,
