@@ -30,6 +30,18 @@ namespace Jotunn
             }
         }
 
+        /// <summary>An inactive object under the root, made once, so the prefabs under it never wake.</summary>
+        internal static GameObject Container(ref GameObject container, string name)
+        {
+            if (!container)
+            {
+                container = new GameObject(name);
+                container.SetActive(false);
+                container.transform.SetParent(RootObject.transform, false);
+            }
+            return container;
+        }
+
         /// <summary>Applies Jotunn's patches on the game once. Each patch class is applied on its own,
         /// so one missing game method doesn't keep the others out.</summary>
         internal static void Init()

@@ -31,19 +31,7 @@ namespace Jotunn.Managers
         private PrefabManager() { }
 
         /// <summary>The inactive object under which the mod's prefabs live, so they never wake.</summary>
-        internal GameObject PrefabContainer
-        {
-            get
-            {
-                if (!_container)
-                {
-                    _container = new GameObject("Prefabs");
-                    _container.SetActive(false);
-                    _container.transform.SetParent(Main.RootObject.transform, false);
-                }
-                return _container;
-            }
-        }
+        internal GameObject PrefabContainer => Main.Container(ref _container, "Prefabs");
 
         /// <summary>A new prefab with a cube's mesh, renderer and collider and, if asked, a ZNetView.</summary>
         public GameObject CreateEmptyPrefab(string name, bool addZNetView = true)

@@ -28,19 +28,7 @@ namespace Jotunn.Managers
         private ZoneManager() { }
 
         /// <summary>The inactive object under which the mod's location prefabs live.</summary>
-        internal GameObject LocationContainer
-        {
-            get
-            {
-                if (!_container)
-                {
-                    _container = new GameObject("Locations");
-                    _container.SetActive(false);
-                    _container.transform.SetParent(Main.RootObject.transform, false);
-                }
-                return _container;
-            }
-        }
+        internal GameObject LocationContainer => Main.Container(ref _container, "Locations");
 
         /// <summary>An empty location prefab, inactive, to fill before AddCustomLocation.</summary>
         public GameObject CreateLocationContainer(string name)
