@@ -269,7 +269,7 @@ static class GeriFreki
                 return;
             }
 
-            if (Time.time > _fin)
+            if (Time.time > _fin && _siguiente > _fin)
             {
                 _cargas.Clear();
                 Publicar();

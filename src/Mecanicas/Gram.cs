@@ -488,12 +488,14 @@ namespace RelicsOfAsgard.Mecanicas
         [HarmonyPatch(typeof(Player), "CheckRun")]
         private static class Player_CheckRun
         {
-            private static void Postfix(Player __instance, ref bool __result)
+            private static bool Prefix(Player __instance, ref bool __result)
             {
                 if (_cargando && __instance == Player.m_localPlayer)
                 {
                     __result = false;
+                    return false;
                 }
+                return true;
             }
         }
 

@@ -37,7 +37,7 @@ namespace RelicsOfAsgard.Tests
 		[Fact]
 		public void LosTajosAcumulanSangradoQueHaceDanoYSeVeMientrasDura()
 		{
-			Empunar("RoA_GeriFreki_3");
+			ItemDrop.ItemData arma = Empunar("RoA_GeriFreki_3");
 			Character jabali = Enemigo();
 			Golpear(2);
 			Assert.Equal(2, Cargas(jabali));
@@ -55,6 +55,11 @@ namespace RelicsOfAsgard.Tests
 			Assert.Equal(0, Cargas(jabali));
 			Assert.Equal(vida, jabali.GetHealth());
 			Assert.Null(Gotas(jabali));
+
+			// Una carga sola paga todo su total (SangradoPorCarga del tajo), hasta la gota que vence a los 4 s.
+			Golpear();
+			GameWorld.Seconds(4f);
+			Assert.Equal(arma.GetDamage().GetTotalDamage() * 1.25f, vida - jabali.GetHealth(), 0.01);
 		}
 
 		[Fact]

@@ -126,12 +126,15 @@ namespace RelicsOfAsgard.Tests
 			Input.SetKey(KeyCode.Mouse2, true);
 			GameWorld.Frames(1);
 			Vector3 antes = Jugador.transform.position;
+			float aguante = Jugador.GetStamina();
 			// De lado y corriendo: sin la carga iría a 7 m/s mirando a la derecha.
 			Input.SetKey(KeyCode.D, true);
 			Input.SetKey(KeyCode.LeftShift, true);
 			GameWorld.Seconds(1f);
 			Assert.Equal(4f * 0.3f, Vector3.Distance(antes, Jugador.transform.position), 0.001); // m_speed × CargaVelocidad
 			Assert.True(Vector3.Angle(Jugador.transform.forward, Jugador.m_lookDir) < 1f);
+			// La carrera que no se da no cuesta aguante.
+			Assert.Equal(aguante, Jugador.GetStamina());
 		}
 
 		[Fact]
