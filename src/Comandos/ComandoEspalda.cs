@@ -80,9 +80,10 @@ namespace RelicsOfAsgard.Comandos
             // Y se guarda para los próximos colgados y al arrancar.
             BepInEx.Configuration.ConfigEntry<string> cfg = giro ? m.GiroEspalda : m.PosicionEspalda;
             // A stored value that cannot be parsed counts as zero, so the correction becomes the
-            // new value. For example, "0.1, 0, 0" plus 0.05 -0.02 0 gives "0.15, -0.02, 0".
+            // new value. For example, "0.1, 0, 0" plus 0.05 -0.02 0 gives "0.15, -0.02, 0". A
+            // rotation is composed as it is applied live, in the model's own axes.
             Vector3 actual = Leer(cfg.Value.Split(',').Select(s => s.Trim()).ToList(), out Vector3 a) ? a : Vector3.zero;
-            Vector3 nuevo = actual + corr;
+            Vector3 nuevo = giro ? (Quaternion.Euler(actual) * Quaternion.Euler(corr)).eulerAngles : actual + corr;
             // Invariant culture with three decimals, so Leer can read the value back.
             cfg.Value = string.Format(CultureInfo.InvariantCulture, "{0:0.###}, {1:0.###}, {2:0.###}", nuevo.x, nuevo.y, nuevo.z);
             Console.instance.Print($"{def.Id}: {(giro ? "GiroEspalda" : "PosicionEspalda")} = {cfg.Value}" + (cuelgan.Count == 0 ? " (guardado; no llevas esa arma a la espalda ahora mismo, se verá al colgarla tras reiniciar)" : " (guardado y aplicado)"));

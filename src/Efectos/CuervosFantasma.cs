@@ -238,10 +238,13 @@ namespace RelicsOfAsgard.Efectos
             }
 
             // Particle objects are removed whole, renderers included, so they cannot pass the
-            // visible-mesh check below.
+            // visible-mesh check below. A system under another particle object went with it.
             foreach (ParticleSystem particulas in _molde.GetComponentsInChildren<ParticleSystem>(true))
             {
-                DestroyImmediate(particulas.gameObject);
+                if (particulas != null)
+                {
+                    DestroyImmediate(particulas.gameObject);
+                }
             }
 
             foreach (Light luz in _molde.GetComponentsInChildren<Light>(true))

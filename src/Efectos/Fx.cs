@@ -80,10 +80,14 @@ namespace RelicsOfAsgard.Efectos
         }
 
         /// Color de un arma: los eventos con Color = "arma" usan este.
-        internal static void DefinirColorArma(string arma, string color) =>
+        internal static void DefinirColorArma(string arma, string color)
+        {
             _coloresArma[arma] = _config.Bind("14 - Efectos", "Color_" + arma, color,
                 "Color de los efectos de " + arma +
                 " (\"r, g, b\" de 0 a 1). Los eventos con Color = arma usan este.");
+            // Las listas resueltas llevan el color aplicado: al cambiarlo se olvidan.
+            _coloresArma[arma].SettingChanged += (_, __) => _resueltos.Clear();
+        }
 
         /// Define un evento: qué prefabs hacer (con su volumen) y de qué color.
         internal static void Definir(string clave, string prefabs, string color, string descripcion)

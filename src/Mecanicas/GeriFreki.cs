@@ -220,7 +220,8 @@ static class GeriFreki
         void Publicar()
         {
             // The count is written only when it changes, so the ZDO is not rewritten every frame.
-            if (_nview != null && _nview.IsValid() && _nview.IsOwner()
+            // It is written after losing ownership too, so the dropped stacks are not left showing.
+            if (_nview != null && _nview.IsValid()
                 && _nview.GetZDO().GetInt(ZdoCargas, 0) != _cargas.Count)
             {
                 _nview.GetZDO().Set(ZdoCargas, _cargas.Count);

@@ -142,6 +142,14 @@ namespace Host
 			crow.AddComponent<ZNetView>();
 			crow.AddComponent<SphereCollider>();
 			Box(crow.transform, "body", new Vector3(0.3f, 0.2f, 0.5f)).AddComponent<Animator>();
+			crow.AddComponent<Light>();
+			// Its feathers: a particle object with a second system beneath it.
+			GameObject feathers = new GameObject("feathers");
+			feathers.transform.SetParent(crow.transform, false);
+			feathers.AddComponent<ParticleSystem>();
+			GameObject down = new GameObject("down");
+			down.transform.SetParent(feathers.transform, false);
+			down.AddComponent<ParticleSystem>();
 
 			GameObject oak = Prefab("Oak1");
 			Box(oak.transform, "trunk", new Vector3(1f, 8f, 1f));

@@ -133,7 +133,8 @@ public class Component : Object
     [NonSerialized] internal GameObject m_GameObject;
     [NonSerialized] internal bool m_Awoken, m_EnabledCalled;
 
-    public GameObject gameObject => m_GameObject;
+    // As in the engine, a destroyed component's object can no longer be read.
+    public GameObject gameObject => m_Destroyed ? throw new MissingReferenceException("The object of type '" + GetType().Name + "' has been destroyed.") : m_GameObject;
     public Transform transform => m_GameObject?.transform;
     internal override string GetName() => m_GameObject?.name ?? base.GetName();
     internal override void SetName(string value) { if (m_GameObject != null) m_GameObject.name = value; }

@@ -124,8 +124,8 @@ namespace RelicsOfAsgard.Tests
 			GameWorld.Frames(10);
 			Assert.NotEqual(antes, cuervos[0].position);
 			Assert.All(cuervos, c => Assert.True(c.position.y - Jugador.transform.position.y > 30f));
-			// Copias sin lógica ni colisiones del pájaro del juego.
-			Assert.All(cuervos, c => Assert.DoesNotContain(c.GetComponentsInChildren<Component>(true), x => x is MonoBehaviour || x is Collider));
+			// Copias sin lógica, colisiones, luces ni partículas del pájaro del juego.
+			Assert.All(cuervos, c => Assert.DoesNotContain(c.GetComponentsInChildren<Component>(true), x => x is MonoBehaviour || x is Collider || x is Light || x is ParticleSystem));
 			Jugador.UnequipItem(lanza);
 			GameWorld.Frames(3);
 			Assert.Empty(Cuervos());
