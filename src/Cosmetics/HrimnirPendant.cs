@@ -54,8 +54,8 @@ namespace RelicsOfAsgard.Cosmetics
 			Vector3 anchor = transform.position;
 			// La rotación de reposo se toma respecto al padre: partir de la rotación
 			// actual acumularía el giro de los frames anteriores.
-			Quaternion back = transform.parent ? transform.parent.rotation * restRotation : restRotation;
-			Vector3 restTip = back * Vector3.Scale(localTip, transform.lossyScale);
+			Quaternion restWorldRotation = transform.parent ? transform.parent.rotation * restRotation : restRotation;
+			Vector3 restTip = restWorldRotation * Vector3.Scale(localTip, transform.lossyScale);
 			float restLength = restTip.magnitude;
 			if (restLength < 0.0001f)
 			{
@@ -63,7 +63,7 @@ namespace RelicsOfAsgard.Cosmetics
 			}
 
 			Vector3 restDirection = restTip / restLength;
-			Vector3 outward = (back * localOutward).normalized;
+			Vector3 outward = (restWorldRotation * localOutward).normalized;
 			// Resets instead of simulating on the first step, after a hitch over 0.12 s, or when
 			// the anchor moves more than four pendant lengths in one frame (16 is 4 squared).
 			if (!initialized || dt > 0.12f || (anchor - previousAnchor).sqrMagnitude > restLength * restLength * 16f)
@@ -117,7 +117,7 @@ namespace RelicsOfAsgard.Cosmetics
 
 			// FromToRotation convierte el vector reposo en vector global. Multiplicarla por
 			// la rotación completa de reposo conserva el giro natural de todo el conjunto.
-			transform.rotation = Quaternion.FromToRotation(restDirection, (tip - anchor).normalized) * back;
+			transform.rotation = Quaternion.FromToRotation(restDirection, (tip - anchor).normalized) * restWorldRotation;
 		}
 	}
 }

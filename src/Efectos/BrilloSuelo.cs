@@ -112,12 +112,12 @@ namespace RelicsOfAsgard.Efectos
             {
                 return cacheado;
             }
-            var bundle = Modelos.Bundle != null ? Modelos.Bundle.LoadAsset<GameObject>("RoA_Lugar_" + arma) : null;
-            var columna = bundle != null ? bundle.transform.Find("RoA_Efectos/Columna") : null;
+            var lugar = Modelos.Bundle != null ? Modelos.Bundle.LoadAsset<GameObject>("RoA_Lugar_" + arma) : null;
+            var columna = lugar != null ? lugar.transform.Find("RoA_Efectos/Columna") : null;
             // Si no está en esa ruta, se busca por nombre en todo el prefab.
-            if (columna == null && bundle != null)
+            if (columna == null && lugar != null)
             {
-                foreach (var t in bundle.GetComponentsInChildren<Transform>(true))
+                foreach (var t in lugar.GetComponentsInChildren<Transform>(true))
                 {
                     if (t.name == "Columna") { columna = t; break; }
                 }

@@ -185,18 +185,18 @@ namespace RelicsOfAsgard.Efectos
             }
 
             _buscado = true;
-            GameObject precargado = null;
+            GameObject original = null;
             // The list is tried in order, and the first prefab found wins.
             foreach (string id in Modelo.Value.Split(','))
             {
-                precargado = Fx.Prefab(id.Trim());
-                if (precargado != null)
+                original = Fx.Prefab(id.Trim());
+                if (original != null)
                 {
                     break;
                 }
             }
 
-            if (precargado == null)
+            if (original == null)
             {
                 Registro.Aviso("Gungnir: no encuentro ningún pájaro para los cuervos fantasma (" + Modelo.Value + ").");
                 return null;
@@ -207,7 +207,7 @@ namespace RelicsOfAsgard.Efectos
             GameObject oculto = new GameObject("RoA_MoldeCuervo");
             oculto.SetActive(false);
             DontDestroyOnLoad(oculto);
-            _molde = Instantiate(precargado, oculto.transform, false);
+            _molde = Instantiate(original, oculto.transform, false);
             _molde.name = "CuervoFantasma";
             _molde.transform.localPosition = Vector3.zero;
             _molde.transform.localRotation = Quaternion.identity;
@@ -254,7 +254,7 @@ namespace RelicsOfAsgard.Efectos
 
             if (_molde.GetComponentInChildren<Renderer>(true) == null)
             {
-                Registro.Aviso("Gungnir: '" + precargado.name + "' no tiene malla visible; sin cuervos fantasma.");
+                Registro.Aviso("Gungnir: '" + original.name + "' no tiene malla visible; sin cuervos fantasma.");
                 _molde = null;
                 return null;
             }
@@ -265,7 +265,7 @@ namespace RelicsOfAsgard.Efectos
                 Fantasma(_molde);
             }
 
-            Registro.Depurar("Gungnir: cuervos fantasma copiados de '" + precargado.name + "'.");
+            Registro.Depurar("Gungnir: cuervos fantasma copiados de '" + original.name + "'.");
             return _molde;
         }
 
@@ -288,18 +288,18 @@ namespace RelicsOfAsgard.Efectos
                 // Unity hands back a copy of the material array, so the edited array must be
                 // assigned back. Only the mould is changed, and copies made afterwards carry the
                 // new materials.
-                Material[] mascaras = malla.sharedMaterials;
-                for (int i = 0; i < mascaras.Length; i++)
+                Material[] materiales = malla.sharedMaterials;
+                for (int i = 0; i < materiales.Length; i++)
                 {
-                    if (mascaras[i] == null)
+                    if (materiales[i] == null)
                     {
                         continue;
                     }
 
                     Material material = new Material(transparente) { name = "RoA_Fantasma" };
-                    if (mascaras[i].HasProperty("_MainTex"))
+                    if (materiales[i].HasProperty("_MainTex"))
                     {
-                        material.mainTexture = mascaras[i].mainTexture;
+                        material.mainTexture = materiales[i].mainTexture;
                     }
 
                     if (material.HasProperty("_TintColor"))
@@ -310,10 +310,10 @@ namespace RelicsOfAsgard.Efectos
                     }
 
                     material.color = azulado;
-                    mascaras[i] = material;
+                    materiales[i] = material;
                 }
 
-                malla.sharedMaterials = mascaras;
+                malla.sharedMaterials = materiales;
                 malla.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             }
         }

@@ -92,12 +92,12 @@ namespace RelicsOfAsgard.Efectos
                 }
 
                 estela.SetActive(encendida);
-                foreach (TrailRenderer rayo in estela.GetComponentsInChildren<TrailRenderer>(true))
+                foreach (TrailRenderer cinta in estela.GetComponentsInChildren<TrailRenderer>(true))
                 {
                     // Clearing drops the old points, so no streak is drawn from where the trail
                     // last emitted.
-                    rayo.Clear();
-                    rayo.emitting = encendida;
+                    cinta.Clear();
+                    cinta.emitting = encendida;
                 }
 
                 foreach (ParticleSystem particulas in estela.GetComponentsInChildren<ParticleSystem>(true))

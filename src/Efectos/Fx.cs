@@ -256,16 +256,16 @@ namespace RelicsOfAsgard.Efectos
             Transform destino = jugador.transform;
             // When aiming at the player's root, particles head 1.2 m above it. The right hand gets
             // no offset.
-            var araa = new Vector3(0f, 1.2f, 0f);
+            var desplazamiento = new Vector3(0f, 1.2f, 0f);
             var equipo = jugador.GetComponent<VisEquipment>();
             if (aLaMano && equipo != null && equipo.m_rightHand != null)
             {
                 destino = equipo.m_rightHand;
-                araa = Vector3.zero;
+                desplazamiento = Vector3.zero;
             }
             // The offset goes both into the fixed end point and as the offset to the moving
             // target, so the chase keeps following it.
-            Rastro(desde, destino, destino.position + araa, color, cantidad, tamano, duracion, araa);
+            Rastro(desde, destino, destino.position + desplazamiento, color, cantidad, tamano, duracion, desplazamiento);
         }
 
         /// Un efecto que se queda pegado a un objeto y se repite en bucle hasta que se
@@ -401,8 +401,8 @@ namespace RelicsOfAsgard.Efectos
             if (copia.GetComponent<ZNetView>() != null)
             {
                 // Es un objeto de red: la copia local no lleva red ni sincronización.
-                foreach (var testigo in copia.GetComponentsInChildren<ZSyncTransform>(true))
-                    UnityEngine.Object.DestroyImmediate(testigo);
+                foreach (var sincronizacion in copia.GetComponentsInChildren<ZSyncTransform>(true))
+                    UnityEngine.Object.DestroyImmediate(sincronizacion);
                 // DestroyImmediate removes the components at once. The copy is used as a template
                 // straight away, possibly in the same frame. The ZSyncTransform components go
                 // first, then every ZNetView.
@@ -582,8 +582,8 @@ namespace RelicsOfAsgard.Efectos
             if (_materialParticulas != null || _sinMaterial) return _materialParticulas;
             var efecto = Prefab(MaterialParticulas.Value?.Trim() ?? "");
             if (efecto != null)
-                foreach (var sistema in efecto.GetComponentsInChildren<ParticleSystemRenderer>(true))
-                    if (sistema.sharedMaterial != null) { _materialParticulas = sistema.sharedMaterial; break; }
+                foreach (var renderizador in efecto.GetComponentsInChildren<ParticleSystemRenderer>(true))
+                    if (renderizador.sharedMaterial != null) { _materialParticulas = renderizador.sharedMaterial; break; }
             if (_materialParticulas == null)
             {
                 _sinMaterial = true;
@@ -667,14 +667,14 @@ namespace RelicsOfAsgard.Efectos
 
             // Aparecer y apagarse suavemente: sin esto cada partícula surge y desaparece
             // de golpe.
-            var color2 = ps.colorOverLifetime;
-            color2.enabled = true;
+            var colorVida = ps.colorOverLifetime;
+            colorVida.enabled = true;
             var alfa = new Gradient();
             // The alpha goes 0 → 1 by 15% of the lifetime → 0 at the end.
             alfa.SetKeys(
                 new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
                 new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, 0.15f), new GradientAlphaKey(0f, 1f) });
-            color2.color = alfa;
+            colorVida.color = alfa;
 
             var renderer = go.GetComponent<ParticleSystemRenderer>();
             renderer.sharedMaterial = material;
@@ -790,14 +790,14 @@ namespace RelicsOfAsgard.Efectos
             if (estelas)
             {
                 // Una estela corta detrás de cada partícula.
-                var scaff = ps.trails;
-                scaff.enabled = true;
+                var estelasModulo = ps.trails;
+                estelasModulo.enabled = true;
                 // Trail lifetime is fixed at 0.25 s regardless of the particle's lifetime.
-                scaff.lifetime = new ParticleSystem.MinMaxCurve(0.25f);
-                scaff.minVertexDistance = 0.01f;
-                scaff.inheritParticleColor = true;
-                scaff.dieWithParticles = true;
-                scaff.widthOverTrail = new ParticleSystem.MinMaxCurve(0.6f,
+                estelasModulo.lifetime = new ParticleSystem.MinMaxCurve(0.25f);
+                estelasModulo.minVertexDistance = 0.01f;
+                estelasModulo.inheritParticleColor = true;
+                estelasModulo.dieWithParticles = true;
+                estelasModulo.widthOverTrail = new ParticleSystem.MinMaxCurve(0.6f,
                     new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(1f, 0f)));
                 ps.GetComponent<ParticleSystemRenderer>().trailMaterial = MaterialEstela();
             }
@@ -835,7 +835,7 @@ namespace RelicsOfAsgard.Efectos
                             var ang = Mathf.Atan2(y, x);
                             var recta = Mathf.Abs(Mathf.Sin(ang * 3)); // 0 sobre los tres ejes
                             var raya = Mathf.Exp(-(recta * r) * (recta * r) * 400f) * Mathf.Clamp01((0.95f - r) * 6f);
-                            var rayaB = Mathf.Exp(-Mathf.Pow(Mathf.Abs(Mathf.Sin(ang * 3 + 0.6f)) * r - 0f, 2) * 300f)
+                            var rayaB = Mathf.Exp(-Mathf.Pow(Mathf.Abs(Mathf.Sin(ang * 3 + 0.6f)) * r, 2) * 300f)
                               * Mathf.Clamp01((r - 0.35f) * 6f) * Mathf.Clamp01((0.7f - r) * 6f);
                             alfa = Mathf.Max(raya, rayaB * 0.8f) + Mathf.Exp(-r * r * 60f);
                             break;
@@ -986,25 +986,25 @@ namespace RelicsOfAsgard.Efectos
             shape.radius = 0.25f;
 
             // Cada partícula aparece y se apaga suavemente.
-            var color2 = ps.colorOverLifetime;
-            color2.enabled = true;
-            var alfa2 = new Gradient();
-            alfa2.SetKeys(
+            var colorVida = ps.colorOverLifetime;
+            colorVida.enabled = true;
+            var alfa = new Gradient();
+            alfa.SetKeys(
                 new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
                 new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, 0.2f), new GradientAlphaKey(0.8f, 0.7f), new GradientAlphaKey(0f, 1f) });
-            color2.color = alfa2;
+            colorVida.color = alfa;
 
             // Una estela por partícula, que se adelgaza hacia atrás.
-            var scaff = ps.trails;
-            scaff.enabled = true;
-            scaff.mode = ParticleSystemTrailMode.PerParticle;
+            var estelasModulo = ps.trails;
+            estelasModulo.enabled = true;
+            estelasModulo.mode = ParticleSystemTrailMode.PerParticle;
             // Trails last at most 0.35 s and never more than 60% of the particle's life. For
             // example, 0.45 gives 0.27.
-            scaff.lifetime = new ParticleSystem.MinMaxCurve(Mathf.Min(0.35f, duracion * 0.6f));
-            scaff.minVertexDistance = 0.02f;
-            scaff.inheritParticleColor = true;
-            scaff.dieWithParticles = true;
-            scaff.widthOverTrail = new ParticleSystem.MinMaxCurve(1f,
+            estelasModulo.lifetime = new ParticleSystem.MinMaxCurve(Mathf.Min(0.35f, duracion * 0.6f));
+            estelasModulo.minVertexDistance = 0.02f;
+            estelasModulo.inheritParticleColor = true;
+            estelasModulo.dieWithParticles = true;
+            estelasModulo.widthOverTrail = new ParticleSystem.MinMaxCurve(1f,
                 new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(1f, 0f))); // adelgazan hacia la cola
 
             var renderer = go.GetComponent<ParticleSystemRenderer>();
@@ -1031,12 +1031,12 @@ namespace RelicsOfAsgard.Efectos
             if (luz > 0f)
             {
                 // The light is on the ribbon root and moves with the parent.
-                var pintura = cinta.AddComponent<Light>();
-                pintura.type = LightType.Point;
-                pintura.color = color;
-                pintura.range = 3.5f;
-                pintura.intensity = luz;
-                pintura.shadows = LightShadows.None;
+                var luzEstela = cinta.AddComponent<Light>();
+                luzEstela.type = LightType.Point;
+                luzEstela.color = color;
+                luzEstela.range = 3.5f;
+                luzEstela.intensity = luz;
+                luzEstela.shadows = LightShadows.None;
             }
             return cinta;
         }
@@ -1051,12 +1051,12 @@ namespace RelicsOfAsgard.Efectos
             cinta.minVertexDistance = 0.05f;
             // The width tapers from ancho at the head to 0 at the tail.
             cinta.widthCurve = new AnimationCurve(new Keyframe(0f, ancho), new Keyframe(1f, 0f));
-            var alineada = new Gradient();
+            var degradado = new Gradient();
             // The alpha goes from alfa at the head, to half at 40% of the length, to 0.
-            alineada.SetKeys(
+            degradado.SetKeys(
                 new[] { new GradientColorKey(color, 0f), new GradientColorKey(color, 1f) },
                 new[] { new GradientAlphaKey(alfa, 0f), new GradientAlphaKey(alfa * 0.5f, 0.4f), new GradientAlphaKey(0f, 1f) });
-            cinta.colorGradient = alineada;
+            cinta.colorGradient = degradado;
             cinta.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             cinta.receiveShadows = false;
             cinta.sharedMaterial = MaterialEstela();
@@ -1068,9 +1068,9 @@ namespace RelicsOfAsgard.Efectos
         {
             // Created once and shared by every ribbon and particle trail.
             if (_materialEstela != null) return _materialEstela;
-            var smoke = UnityEngine.Shader.Find("Legacy Shaders/Particles/Additive") ?? UnityEngine.Shader.Find("Sprites/Default");
+            var shader = UnityEngine.Shader.Find("Legacy Shaders/Particles/Additive") ?? UnityEngine.Shader.Find("Sprites/Default");
             // Without the shader, the soft particle material is used instead.
-            _materialEstela = smoke != null ? new Material(smoke) { name = "RoA_Estela" } : MaterialSuave();
+            _materialEstela = shader != null ? new Material(shader) { name = "RoA_Estela" } : MaterialSuave();
             return _materialEstela;
         }
 
