@@ -47,15 +47,15 @@ namespace RelicsOfAsgard.Armas
         /// </summary>
         public static int EtapaEquipada(Player jugador, string idArma, int zdoMano)
         {
-            ZNetView zne = jugador != null ? jugador.GetComponent<ZNetView>() : null;
-            ZDO zdo = zne != null && zne.IsValid() ? zne.GetZDO() : null;
+            ZNetView nv = jugador != null ? jugador.GetComponent<ZNetView>() : null;
+            ZDO zdo = nv != null && nv.IsValid() ? nv.GetZDO() : null;
             DefinicionArma arma = DefinicionArma.Buscar(idArma);
             if (zdo == null || arma == null) return 0;
 
             // The hand key holds the stable hash of the prefab name, and a missing key reads as 0.
             int h = zdo.GetInt(zdoMano, 0);
             for (int e = 1; e <= DefinicionArma.NumEtapas; e++)
-                if (StringExtensionMethods.GetStableHashCode(arma.Prefab(e)) == h) return e;
+                if (arma.Prefab(e).GetStableHashCode() == h) return e;
             return 0;
         }
 

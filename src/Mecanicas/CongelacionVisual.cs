@@ -30,7 +30,7 @@ internal class CongelacionVisual : MonoBehaviour
     private class Estado
     {
         public Animator Animador;
-        public bool Tenido;
+        public bool Teñido;
         public readonly List<GameObject> Efectos = new List<GameObject>();
         public readonly List<ParticleSystem> Escarcha = new List<ParticleSystem>();
     }
@@ -108,7 +108,7 @@ internal class CongelacionVisual : MonoBehaviour
                 MaterialMan.instance.SetValue(c.gameObject, PropEmision,
                     new Color(tinte.r, tinte.g, tinte.b, 1f) * (0.25f * tinte.a));
                 // Only a creature that was actually tinted has its values reset on thaw.
-                estado.Tenido = true;
+                estado.Teñido = true;
             }
         }
         catch (Exception ex)
@@ -168,7 +168,7 @@ internal class CongelacionVisual : MonoBehaviour
 
         // Without the creature there is nothing to reset and no point for the thaw burst.
         if (c == null) return;
-        if (estado.Tenido && MaterialMan.instance != null)
+        if (estado.Teñido && MaterialMan.instance != null)
         {
             MaterialMan.instance.ResetValue(c.gameObject, PropColor);
             MaterialMan.instance.ResetValue(c.gameObject, PropEmision);

@@ -113,7 +113,7 @@ namespace RelicsOfAsgard.Mecanicas
                 }
                 Registro.Depurar($"Hrímnir: el hielo de {c.m_name} se rompe; explosión de escarcha ({radio:0.#} m) a {tocados} enemigo(s).");
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 Registro.Error($"Hielo de Hrímnir: {e}");
             }

@@ -193,9 +193,9 @@ namespace RelicsOfAsgard.Mecanicas
         private void ParpadearLuces()
         {
             float t = Time.time;
-            foreach (var (luz, luz0, fase) in _luces)
+            foreach (var (luz, intensidad, fase) in _luces)
                 if (luz != null)
-                    luz.intensity = luz0 * (0.8f + 0.12f * Mathf.Sin(t * 3.1f + fase) + 0.08f * Mathf.PerlinNoise(t * 4f, fase));
+                    luz.intensity = intensidad * (0.8f + 0.12f * Mathf.Sin(t * 3.1f + fase) + 0.08f * Mathf.PerlinNoise(t * 4f, fase));
         }
 
         /// <summary>
@@ -559,8 +559,8 @@ namespace RelicsOfAsgard.Mecanicas
             if (efectos == null || efectos.Arma != "GeriFreki") return;
             // Geri hung on the right hand sends Freki to the left, and the reverse. Any other
             // joint leaves Freki where it is.
-            bool izquierda = joint == __instance.m_rightHand;
-            var mano = izquierda ? __instance.m_leftHand : joint == __instance.m_leftHand ? __instance.m_rightHand : null;
+            bool geriEnDerecha = joint == __instance.m_rightHand;
+            var mano = geriEnDerecha ? __instance.m_leftHand : joint == __instance.m_leftHand ? __instance.m_rightHand : null;
             if (mano != null) efectos.LlevarIzquierda(mano, joint, __instance.m_bodyModel);
         }
     }

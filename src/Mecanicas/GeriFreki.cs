@@ -41,8 +41,8 @@ static class GeriFreki
     {
         // The right hand is checked first. The left hand counts only when the right-hand item is
         // not this weapon.
-        int s = Legendaria.EtapaEquipada(p, Id, ZDOVars.s_rightItem);
-        return s > 0 ? s : Legendaria.EtapaEquipada(p, Id, ZDOVars.s_leftItem);
+        int etapa = Legendaria.EtapaEquipada(p, Id, ZDOVars.s_rightItem);
+        return etapa > 0 ? etapa : Legendaria.EtapaEquipada(p, Id, ZDOVars.s_leftItem);
     }
 
     /// <summary>Fracción actual de la bonificación de ataque y velocidad (0 a VelocidadMaxima).</summary>

@@ -133,7 +133,7 @@ namespace RelicsOfAsgard.Mecanicas
                         {
                             _ultimoAviso = Time.time;
                             string plantilla = Localization.instance.Localize("$roa_msg_hrimnir_recarga");
-                            ((Character)__instance).Message(MessageHud.MessageType.Center, string.Format(plantilla, Mathf.CeilToInt(_recargaHasta - Time.time)), 0, null);
+                            __instance.Message(MessageHud.MessageType.Center, string.Format(plantilla, Mathf.CeilToInt(_recargaHasta - Time.time)), 0, null);
                         }
                         __result = false;
                         return false;
@@ -162,7 +162,7 @@ namespace RelicsOfAsgard.Mecanicas
                     int etapa = Armas.Legendaria.EtapaDe(item, Id);
                     if (etapa == 0) return;
 
-                    LanzadaHrimnir lanzada = ((Component)__instance).GetComponent<LanzadaHrimnir>();
+                    LanzadaHrimnir lanzada = __instance.GetComponent<LanzadaHrimnir>();
                     // Without LanzadaHrimnir the projectile stays vanilla.
                     if (lanzada == null) return;
 
@@ -252,17 +252,17 @@ namespace RelicsOfAsgard.Mecanicas
             private static bool Prefix(Projectile __instance, Collider collider, Vector3 hitPoint, bool water, Vector3 normal, out Character __state)
             {
                 __state = null;
-                LanzadaHrimnir lanzada = ((Component)__instance).GetComponent<LanzadaHrimnir>();
+                LanzadaHrimnir lanzada = __instance.GetComponent<LanzadaHrimnir>();
                 // Non-owners run the vanilla OnHit.
                 if (lanzada == null || !lanzada.EsDueño) return true;
 
                 try
                 {
                     // Ya clavada: no vuelve a impactar.
-                    if (lanzada.Estado != 0) return false;
+                    if (lanzada.Estado != LanzadaHrimnir.Volando) return false;
 
-                    GameObject hito = collider != null ? Projectile.FindHitObject(collider) : null;
-                    Character victima = hito != null ? hito.GetComponent<Character>() : null;
+                    GameObject objetoGolpeado = collider != null ? Projectile.FindHitObject(collider) : null;
+                    Character victima = objetoGolpeado != null ? objetoGolpeado.GetComponent<Character>() : null;
 
                     // No se golpea a quien la lanzó.
                     if (victima == lanzada.Jugador) return false;
@@ -279,7 +279,7 @@ namespace RelicsOfAsgard.Mecanicas
 
                     // Clavada en el suelo, el agua o lo que sea.
                     (water ? __instance.m_hitWaterEffects : __instance.m_hitEffects).Create(hitPoint, Quaternion.identity);
-                    lanzada.Clavar(hitPoint, normal, null, water ? "agua" : (hito != null ? hito.name : "suelo"));
+                    lanzada.Clavar(hitPoint, normal, null, water ? "agua" : (objetoGolpeado != null ? objetoGolpeado.name : "suelo"));
                     return false;
                 }
                 catch (Exception e)
@@ -294,7 +294,7 @@ namespace RelicsOfAsgard.Mecanicas
             {
                 if (__state == null) return;
 
-                LanzadaHrimnir lanzada = ((Component)__instance).GetComponent<LanzadaHrimnir>();
+                LanzadaHrimnir lanzada = __instance.GetComponent<LanzadaHrimnir>();
                 if (lanzada == null) return;
 
                 // Non-enemies are not frozen, but the weapon still sticks in them.

@@ -15,7 +15,7 @@ namespace RelicsOfAsgard.Mecanicas
     {
         internal const int Volando = 0;
         internal const int Clavada = 1;
-        internal const int VolviendoEstado = 2;
+        internal const int Volviendo = 2;
 
         private static readonly int ZdoEstado = "roa_hrimnir_estado".GetStableHashCode();
 
@@ -225,7 +225,7 @@ namespace RelicsOfAsgard.Mecanicas
                 Vector3 origen = golpe - dir * 1.5f;
                 float mejorAdelante = float.MaxValue;
                 float mejorCerca = float.MaxValue;
-                Vector3 mejorCerca_ = golpe;
+                Vector3 puntoCerca = golpe;
                 SkinnedMeshRenderer sobre = null;
                 SkinnedMeshRenderer cerca = null;
 
@@ -267,7 +267,7 @@ namespace RelicsOfAsgard.Mecanicas
                         if (lejos < mejorCerca)
                         {
                             mejorCerca = lejos;
-                            mejorCerca_ = p;
+                            puntoCerca = p;
                             cerca = malla;
                         }
                     }
@@ -281,7 +281,7 @@ namespace RelicsOfAsgard.Mecanicas
                         piel = golpe;
                         return false;
                     }
-                    piel = mejorCerca_;
+                    piel = puntoCerca;
                     sobre = cerca;
                 }
 
@@ -324,20 +324,20 @@ namespace RelicsOfAsgard.Mecanicas
         {
             // El «arriba» del hacha: la vertical proyectada sobre el plano del filo; si el filo va vertical,
             // otro eje.
-            Vector3 planta = Vector3.ProjectOnPlane(Vector3.up, filo);
+            Vector3 arriba = Vector3.ProjectOnPlane(Vector3.up, filo);
             // The projection is nearly zero when the blade points straight up or down; the axe's
             // current back, then world forward, then supply the up axis.
-            if (planta.sqrMagnitude < 0.01f)
+            if (arriba.sqrMagnitude < 0.01f)
             {
-                planta = Vector3.ProjectOnPlane(-transform.forward, filo);
+                arriba = Vector3.ProjectOnPlane(-transform.forward, filo);
             }
-            if (planta.sqrMagnitude < 0.01f)
+            if (arriba.sqrMagnitude < 0.01f)
             {
-                planta = Vector3.ProjectOnPlane(Vector3.forward, filo);
+                arriba = Vector3.ProjectOnPlane(Vector3.forward, filo);
             }
 
             // The configured tilt is a pitch about the blade's local x axis, applied after aiming.
-            Quaternion orientacion = Quaternion.LookRotation(filo, planta.normalized)
+            Quaternion orientacion = Quaternion.LookRotation(filo, arriba.normalized)
                                      * Quaternion.Euler(Hrimnir.C.ClavadaInclinacion.Value, 0f, 0f);
 
             // La punta: el desplazamiento del cuerpo que gira más lo que el filo adelanta desde su eje.
@@ -452,7 +452,7 @@ namespace RelicsOfAsgard.Mecanicas
         internal void Volver(string motivo)
         {
             // Ignored once returning or ended, so repeated calls restart nothing.
-            if (Estado == VolviendoEstado || _terminado)
+            if (Estado == Volviendo || _terminado)
             {
                 return;
             }
@@ -465,7 +465,7 @@ namespace RelicsOfAsgard.Mecanicas
             {
                 _golpeadosVuelta.Add(_victima); // al que se le clavó no se le vuelve a dar al volver
             }
-            PonerEstado(VolviendoEstado);
+            PonerEstado(Volviendo);
             // The motive is compared as literal text, and only "llamada" plays the gesture.
             if (motivo == "llamada" && Hrimnir.C.GestoLlamada.Value)
             {
@@ -500,7 +500,7 @@ namespace RelicsOfAsgard.Mecanicas
                 {
                     Fx.Local("Hrimnir_Impacto", transform.position, Quaternion.identity, null, 1f, "Hrimnir");
                 }
-                if (estado == VolviendoEstado)
+                if (estado == Volviendo)
                 {
                     // El efecto de la llamada al dar media vuelta.
                     Fx.Local("Hrimnir_Llamar", transform.position, Quaternion.identity, null, 1f, "Hrimnir");
@@ -521,11 +521,11 @@ namespace RelicsOfAsgard.Mecanicas
             }
 
             // El sonido del regreso, mientras el hacha vuelve.
-            if (estado == VolviendoEstado && _sonidoVuelta == null)
+            if (estado == Volviendo && _sonidoVuelta == null)
             {
                 _sonidoVuelta = Fx.Persistente("Hrimnir_Vuelta", transform);
             }
-            else if (estado != VolviendoEstado && _sonidoVuelta != null)
+            else if (estado != Volviendo && _sonidoVuelta != null)
             {
                 UnityEngine.Object.Destroy(_sonidoVuelta);
                 _sonidoVuelta = null;
@@ -613,7 +613,7 @@ namespace RelicsOfAsgard.Mecanicas
                     }
                     break;
 
-                case VolviendoEstado:
+                case Volviendo:
                     MoverDeVuelta(c);
                     break;
             }
@@ -681,21 +681,21 @@ namespace RelicsOfAsgard.Mecanicas
                 float lejos = c.VueltaRadio.Value + Mathf.Max(0.3f, ch.GetRadius());
 
                 // El punto del tramo más cercano en horizontal, y que quede a su altura.
-                float position = 0f;
+                float fraccion = 0f;
                 Vector3 plano = new Vector3(paso.x, 0f, paso.z);
                 if (plano.sqrMagnitude > 1e-6f)
                 {
                     // Fraction along the step of the point nearest the centre in the horizontal
                     // plane, clamped to the step's ends. A step with no horizontal length uses its
                     // start.
-                    position = Mathf.Clamp01(Vector3.Dot(new Vector3(centro.x - desde.x, 0f, centro.z - desde.z), plano)
+                    fraccion = Mathf.Clamp01(Vector3.Dot(new Vector3(centro.x - desde.x, 0f, centro.z - desde.z), plano)
                                               / plano.sqrMagnitude);
                 }
-                Vector3 hermano = desde + paso * position;
+                Vector3 cercano = desde + paso * fraccion;
                 // The height band reaches VueltaRadio below the feet and above the head.
-                if (new Vector2(hermano.x - centro.x, hermano.z - centro.z).magnitude > lejos
-                    || hermano.y < centro.y - c.VueltaRadio.Value
-                    || hermano.y > centro.y + largo + c.VueltaRadio.Value)
+                if (new Vector2(cercano.x - centro.x, cercano.z - centro.z).magnitude > lejos
+                    || cercano.y < centro.y - c.VueltaRadio.Value
+                    || cercano.y > centro.y + largo + c.VueltaRadio.Value)
                 {
                     continue;
                 }

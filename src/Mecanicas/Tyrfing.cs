@@ -80,11 +80,11 @@ namespace RelicsOfAsgard.Mecanicas
                     jugador.SetHealth(nueva);
 
                     // Rastro al pecho y efecto del golpe en todos los clientes.
-                    ZNetView zdo = jugador.GetComponent<ZNetView>();
+                    ZNetView nv = jugador.GetComponent<ZNetView>();
                     Color oroRojo = Fx.ColorArma(Id);
-                    Fx.RastroTodos(jugador.GetCenterPoint() + Vector3.up * 0.25f, zdo,
+                    Fx.RastroTodos(jugador.GetCenterPoint() + Vector3.up * 0.25f, nv,
                         true, oroRojo, 40, 0.14f, 0.45f);
-                    Fx.Todos("Tyrfing_Golpe", jugador.GetCenterPoint(), Quaternion.identity, zdo, 1f, Id);
+                    Fx.Todos("Tyrfing_Golpe", jugador.GetCenterPoint(), Quaternion.identity, nv, 1f, Id);
 
                     Registro.Depurar($"Tyrfing {etapa}: golpe a {__instance.m_name}, " +
                                      $"vida {salud:0.#} → {nueva:0.#}.");
@@ -106,10 +106,10 @@ namespace RelicsOfAsgard.Mecanicas
                 try
                 {
                     if (__instance == null || __instance is Player) return;
-                    ZNetView zdov = __instance.GetComponent<ZNetView>();
+                    ZNetView nv = __instance.GetComponent<ZNetView>();
                     // The heal is counted only on the client that owns the dead creature. Without
                     // this, each client would heal the wielder once.
-                    if (zdov == null || !zdov.IsValid() || !zdov.IsOwner()) return;              // un único dueño contabiliza
+                    if (nv == null || !nv.IsValid() || !nv.IsOwner()) return;              // un único dueño contabiliza
 
                     // The last hit decides the killer, so only a sword blow that finishes the
                     // creature can heal.
@@ -130,11 +130,11 @@ namespace RelicsOfAsgard.Mecanicas
                     float cura = portador.GetMaxHealth() * cfg.CuracionMatar.Value;
                     portador.Heal(cura);
 
-                    ZNetView zdo = portador.GetComponent<ZNetView>();
-                    Fx.RastroTodos(__instance.GetCenterPoint(), zdo, false,
+                    ZNetView nvPortador = portador.GetComponent<ZNetView>();
+                    Fx.RastroTodos(__instance.GetCenterPoint(), nvPortador, false,
                         Fx.ColorArma("TyrfingCuracion"), 70, 0.18f, 0.7f);
                     Fx.Todos("Tyrfing_Curar", portador.GetCenterPoint(), Quaternion.identity,
-                        zdo, 1f, Id);
+                        nvPortador, 1f, Id);
                     Registro.Depurar($"Tyrfing {etapa}: {portador.GetPlayerName()} mata a " +
                                      $"{__instance.m_name} y recupera {cura:0.#} de vida.");
                 }

@@ -27,8 +27,8 @@ namespace RelicsOfAsgard.Mecanicas
         /// Every client hashes the same key strings, so the mark written by the owner can be read
         /// anywhere.
         /// </summary>
-        private static readonly int ZdoMarcaHasta = StringExtensionMethods.GetStableHashCode("roa_marca_hasta");
-        private static readonly int ZdoMarcaPct   = StringExtensionMethods.GetStableHashCode("roa_marca_pct");
+        private static readonly int ZdoMarcaHasta = "roa_marca_hasta".GetStableHashCode();
+        private static readonly int ZdoMarcaPct   = "roa_marca_pct".GetStableHashCode();
 
         private static readonly int[] HashEtapa;
 
@@ -38,7 +38,7 @@ namespace RelicsOfAsgard.Mecanicas
             HashEtapa = new int[6];
             var def = DefinicionArma.Buscar(Id);
             for (int e = 1; e <= 5; e++)
-                HashEtapa[e] = StringExtensionMethods.GetStableHashCode(def.Prefab(e));
+                HashEtapa[e] = def.Prefab(e).GetStableHashCode();
         }
 
         /// <summary>
@@ -72,9 +72,9 @@ namespace RelicsOfAsgard.Mecanicas
         /// <summary>Porcentaje de marca vigente en el ZDO de un personaje; 0 si no hay marca o ha caducado.</summary>
         public static float MarcaDe(Character c)
         {
-            ZNetView zdov = c != null ? c.GetComponent<ZNetView>() : null;
-            if (zdov == null || !zdov.IsValid()) return 0f;
-            return MarcaActiva(zdov.GetZDO());
+            ZNetView nv = c != null ? c.GetComponent<ZNetView>() : null;
+            if (nv == null || !nv.IsValid()) return 0f;
+            return MarcaActiva(nv.GetZDO());
         }
 
         /// <summary>
@@ -98,7 +98,7 @@ namespace RelicsOfAsgard.Mecanicas
                 float acelera = ConfigReliquias.TensadoYdalir(etapa, arma.m_quality);
                 // Example: a 0.5 draw with a speed-up of 0.3 becomes 0.65. A 0.9 draw would give
                 // 1.17 and is clamped to 1.
-                __result = UnityEngine.Mathf.Clamp01(__result * (1f + acelera));
+                __result = Mathf.Clamp01(__result * (1f + acelera));
             }
         }
 
