@@ -133,7 +133,7 @@ namespace RelicsOfAsgard.Lugares
                     var mod = ap.AddComponent<TerrainModifier>();
                     // Level 5 m, paint 6 m and smooth 9 m, the last matching RadioExterior.
                     mod.m_level = true; mod.m_levelRadius = 5f;     // al mismo nivel toda la zona peatonal
-                    mod.m_square = false; mod.m_smooth = true; mod.m_smoothRadius = 9f; mod.m_smoothPower = 3f;
+                    mod.m_square = false; mod.m_smooth = true; mod.m_smoothRadius = RadioExterior; mod.m_smoothPower = 3f;
                     mod.m_paintCleared = true; mod.m_paintType = TerrainModifier.PaintType.ClearVegetation;
                     mod.m_paintRadius = 6f;           // sólo dentro de la zona peatonal
                     mod.m_paintHeightCheck = false; mod.m_playerModifiction = false;

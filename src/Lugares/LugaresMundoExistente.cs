@@ -303,14 +303,14 @@ namespace RelicsOfAsgard.Lugares
                 for (int y = z0.y; y <= z1.y; y++)
                 {
                     ZoneSystem.SectorIndex sector = ZoneSystem.SectorToIndex(x, y);
-                    int clave = (int)sector.Sector;
+                    int clave = sector.Sector;
                     if (!cache.TryGetValue(clave, out List<ZDO> lista))      // cada zona se reconstruye UNA vez
                     {
                         lista = new List<ZDO>();
                         // The index is checked against the array length, so a sector outside the
                         // array adds nothing instead of throwing.
-                        if (porSector != null && (long)(ulong)sector.Sector < porSector.Length && porSector[(int)sector.Sector] != null)
-                            lista.AddRange(porSector[(int)sector.Sector]);
+                        if (porSector != null && clave < porSector.Length && porSector[clave] != null)
+                            lista.AddRange(porSector[clave]);
                         if (portales != null && portales.TryGetValue(sector, out List<ZDO> port))
                             lista.AddRange(port);
                         cache[clave] = lista;
@@ -389,7 +389,7 @@ namespace RelicsOfAsgard.Lugares
                 return $"{arma}: no hay lugar en este mundo.";
 
             int borrados = 0;
-            int hashDurmiente = LugarReliquia.NombreRed(arma).GetStableHashCode();
+            int hashLugar = LugarReliquia.NombreRed(arma).GetStableHashCode();
             int hashProxy = "LocationProxy".GetStableHashCode();
             foreach (KeyValuePair<Vector2s, ZoneSystem.LocationInstance> kv in puestas)
             {
@@ -401,7 +401,7 @@ namespace RelicsOfAsgard.Lugares
 
                 // los ZDO del lugar (su objeto de red y, si estaba en la zona cargada, su LocationProxy)
                 List<ZDO> viejos = Cercanos(kv.Value.m_position, RadioLugar + 11f, new Dictionary<int, List<ZDO>>())
-                    .Where(z => (z.GetPrefab() == hashDurmiente || z.GetPrefab() == hashProxy) && Vector3.Distance(Plano(z.GetPosition()), Plano(kv.Value.m_position)) <= 3f).ToList();
+                    .Where(z => (z.GetPrefab() == hashLugar || z.GetPrefab() == hashProxy) && Vector3.Distance(Plano(z.GetPosition()), Plano(kv.Value.m_position)) <= 3f).ToList();
                 foreach (ZDO zdo in viejos)
                 {
                     GameObject go = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo.m_uid) : null;

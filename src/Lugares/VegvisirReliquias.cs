@@ -120,7 +120,7 @@ namespace RelicsOfAsgard.Lugares
 
                 // La pieza alta del altar más cercana al Vegvísir (la roca
                 // queda fuera): de ella sale la dirección hacia el centro.
-                Transform placa = null;
+                Transform piezaCercana = null;
                 Bounds mejor = default;
                 float distMejor = float.MaxValue;
                 foreach (var mf in inicio.GetComponentsInChildren<MeshFilter>(true))
@@ -141,13 +141,13 @@ namespace RelicsOfAsgard.Lugares
                     if (d < distMejor)
                     {
                         distMejor = d;
-                        placa = mf.transform;
+                        piezaCercana = mf.transform;
                         mejor = ge;
                     }
                 }
                 // This is a horizontal vector from that piece's centre to the Vegvisir: the way
                 // the stone faces the centre in its own site.
-                Vector3 hacia = placa != null
+                Vector3 hacia = piezaCercana != null
                     ? new Vector3(centro.x - mejor.center.x, 0f, centro.z - mejor.center.z)
                     : Vector3.forward;
                 // Below 1 cm (0.0001 squared) the direction is meaningless, so +z is used.
@@ -305,7 +305,7 @@ namespace RelicsOfAsgard.Lugares
                 .FirstOrDefault(v => v.GetComponent<VegvisirReliquias>() == null);
             if (dentro != null)
             {
-                origen = "StartTemple/" + dentro.name;
+                origen = Inicio + "/" + dentro.name;
                 return Copiar(dentro.gameObject);
             }
 
@@ -503,12 +503,12 @@ namespace RelicsOfAsgard.Lugares
                     float a = i * Mathf.PI * 2f / 32f;
                     var cand = new Vector2(Mathf.Sin(a), Mathf.Cos(a)) * dist;
                     // Clearance is the distance to a piece's centre minus its radius.
-                    float tronco = fijas.Count == 0
+                    float margen = fijas.Count == 0
                         ? 99f
                         : fijas.Min(o => Vector2.Distance(cand, o.c) - o.radio);
-                    if (tronco > holgura)
+                    if (margen > holgura)
                     {
-                        holgura = tronco;
+                        holgura = margen;
                         mejor = new Vector3(cand.x, 0f, cand.y);
                     }
                 }
@@ -600,7 +600,7 @@ namespace RelicsOfAsgard.Lugares
                 .OrderBy(h => h.distance).ToList();
             // With no hit, the plate goes 1 m from the centre towards the altar, 1 m above the
             // ground.
-            Vector3 petacho = impactos.Count > 0 ? impactos[0].point :
+            Vector3 apoyo = impactos.Count > 0 ? impactos[0].point :
                 new Vector3(transform.position.x, suelo + 1f, transform.position.z) + hacia * 1f;
 
             var ejeFrente = placa.rotation * NormalPlaca;
@@ -611,7 +611,7 @@ namespace RelicsOfAsgard.Lugares
             {
                 placa.rotation = Quaternion.FromToRotation(ejeFrente.normalized, hacia) * placa.rotation;
             }
-            placa.position = petacho;
+            placa.position = apoyo;
 
             var renderers = placa.GetComponentsInChildren<Renderer>(true)
                 .Where(r => !(r is ParticleSystemRenderer)).ToArray();
@@ -626,7 +626,7 @@ namespace RelicsOfAsgard.Lugares
                 // (0.6, 0, 0.8) with extents (0.5, 1, 0.1) gives 0.38.
                 float mitadPlaca = Mathf.Abs(comb.extents.x * hacia.x) + Mathf.Abs(comb.extents.z * hacia.z);
                 // Pegada al tronco, con la base 25 cm bajo el suelo.
-                var delante = new Vector3(petacho.x, suelo - 0.25f + comb.extents.y, petacho.z)
+                var delante = new Vector3(apoyo.x, suelo - 0.25f + comb.extents.y, apoyo.z)
                     + hacia * (mitadPlaca * 0.1f);
                 // The box bottom goes 0.25 m under the ground. Its centre lands on the hit point,
                 // pushed a tenth of the half-depth towards the altar.
@@ -644,7 +644,7 @@ namespace RelicsOfAsgard.Lugares
         /// </summary>
         private static Vector3 CaraDeLaPlaca(Transform placa, Vector3 aproximada)
         {
-            Bounds inv = default;
+            Bounds limites = default;
             bool hay = false;
             foreach (var mf in placa.GetComponentsInChildren<MeshFilter>(true))
             {
@@ -656,19 +656,19 @@ namespace RelicsOfAsgard.Lugares
                     placa.worldToLocalMatrix * mf.transform.localToWorldMatrix, mf.sharedMesh.bounds);
                 if (!hay)
                 {
-                    inv = b;
+                    limites = b;
                     hay = true;
                 }
                 else
                 {
-                    inv.Encapsulate(b);
+                    limites.Encapsulate(b);
                 }
             }
             if (!hay)
             {
                 return aproximada;
             }
-            var e = inv.extents;
+            var e = limites.extents;
             // This picks the thinnest local axis. Ties prefer x, then y.
             var a = e.x <= e.y && e.x <= e.z ? Vector3.right
                 : e.y <= e.z ? Vector3.up : Vector3.forward;
@@ -723,7 +723,7 @@ namespace RelicsOfAsgard.Lugares
 
             TextViewer.instance?.ShowText(TextViewer.Style.Rune, "$roa_vegvisir_titulo",
                 "$roa_vegvisir_lore", true);
-            ((Character)jugador).Message(MessageHud.MessageType.TopLeft, "$roa_vegvisir_marcadas");
+            jugador.Message(MessageHud.MessageType.TopLeft, "$roa_vegvisir_marcadas");
             return true;
         }
     }

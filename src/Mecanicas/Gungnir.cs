@@ -46,8 +46,7 @@ namespace RelicsOfAsgard.Mecanicas
             // values become 0, and unparsable entries give 1.
             string[] niveles = C.Atravesar.Value.Split(',');
             int i = Mathf.Clamp(etapa, 1, 5) - 1;
-            int valor;
-            if (i < niveles.Length && int.TryParse(niveles[i].Trim(), out valor))
+            if (i < niveles.Length && int.TryParse(niveles[i].Trim(), out int valor))
             {
                 return Mathf.Max(0, valor);
             }
@@ -216,7 +215,7 @@ namespace RelicsOfAsgard.Mecanicas
                         return true;
                     }
                     (water ? __instance.m_hitWaterEffects : __instance.m_hitEffects)
-                        .Create(hitPoint, Quaternion.identity, null, 1f, -1, default(ZDOID));
+                        .Create(hitPoint, Quaternion.identity);
                     vuelo.Volver(water ? "agua" : (hitObject != null) ? hitObject.name : "suelo");
                     return false;
                 }

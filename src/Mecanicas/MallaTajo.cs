@@ -60,10 +60,9 @@ internal static class MallaTajo
                 int tri = i * 12;
                 // Row r of column i is vertex i*3 + r, so v + 3 is the same row in the next
                 // column.
-                int b = i * filas;
                 for (int r = 0; r < filas - 1; r++)
                 {
-                    int v = b + r;
+                    int v = baseVert + r;
                     // Dos triángulos por cada par de filas vecinas.
                     triangulos[tri]     = v;
                     triangulos[tri + 1] = v + 1;

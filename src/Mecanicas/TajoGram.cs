@@ -225,11 +225,11 @@ internal class TajoGram : MonoBehaviour
         if (shader == null)
         {
             // Si el shader no está cargado, se busca en los materiales de los prefabs de Gram.
-            for (int posicion = 1; posicion <= 5 && shader == null; posicion++)
+            for (int etapa = 1; etapa <= 5 && shader == null; etapa++)
             {
-                GameObject clase = PrefabManager.Instance.GetPrefab($"RoA_Gram_{posicion}");
-                if (clase == null) continue;
-                foreach (Renderer render in clase.GetComponentsInChildren<Renderer>(true))
+                GameObject prefab = PrefabManager.Instance.GetPrefab($"RoA_Gram_{etapa}");
+                if (prefab == null) continue;
+                foreach (Renderer render in prefab.GetComponentsInChildren<Renderer>(true))
                 {
                     foreach (Material material in render.sharedMaterials)
                         if (material != null && material.shader != null && material.shader.name == NombreShader)
