@@ -16,7 +16,7 @@ namespace RelicsOfAsgard.Armas
         /// <summary>
         /// Number of reference slots. Every per-slot array built in this class has this length.
         /// </summary>
-        private const int NumHuecos = 10;
+        private const int NumHuecos = Biomas.Num;
 
         internal static ItemDrop.ItemData.SharedData Shared(string id)
         {
@@ -140,10 +140,9 @@ namespace RelicsOfAsgard.Armas
 
         internal static ValorHueco[] Huecos(TipoReferencia tipo)
         {
-            string[] ids;
             // The callback only gets indices whose direct value is non-null, so ids[i] is set. It
             // measures that later weapon at level 1, which keeps the empty earlier slot below it.
-            ValorHueco[] h = CalculoEtapas.Rellenar(Directos(tipo, out ids),
+            ValorHueco[] h = CalculoEtapas.Rellenar(Directos(tipo, out string[] ids),
                 i => Medir(ids[i], Shared(ids[i]), 1, " (no hay arma anterior)"));
             // Gaps must be filled before this runs, because Monotonizar reads every slot.
             CalculoEtapas.Monotonizar(h, ConfigReliquias.SubidaMinima.Value);
@@ -157,8 +156,7 @@ namespace RelicsOfAsgard.Armas
 
             ConfigReliquias.ConfigArma config = ConfigReliquias.Armas[arma.Id];
             ValorHueco[] espadas = Huecos(TipoReferencia.Espadas);
-            string[] ids;
-            ValorHueco[] directos = Directos(TipoReferencia.Mandobles, out ids);
+            ValorHueco[] directos = Directos(TipoReferencia.Mandobles, out string[] ids);
             ValorHueco[] h = new ValorHueco[NumHuecos];
             for (int i = 0; i < NumHuecos; i++)
             {
@@ -228,7 +226,7 @@ namespace RelicsOfAsgard.Armas
         /// <summary>Reparte un total en la proporción de la composición y añade la parte de hielo.</summary>
         private static HitData.DamageTypes Repartir(HitData.DamageTypes c, float total, float fraccionHielo)
         {
-            HitData.DamageTypes d = default(HitData.DamageTypes);
+            HitData.DamageTypes d = default;
             // Spirit is never set here, so it stays at zero, matching the damage measure that
             // leaves it out.
             float suma = DanioComparable(c);
@@ -327,12 +325,11 @@ namespace RelicsOfAsgard.Armas
                 for (int e = 1; e <= DefinicionArma.NumEtapas; e++)
                 {
                     ResultadoEtapa res = r[e];
-                    ItemDrop.ItemData.SharedData s;
                     // A dash is shown when the stage item cannot be found.
-                    string tipos = RegistroArmas.TryGetShared(arma, e, out s) ? RegistroArmas.Describir(s.m_damages) : "—";
+                    string tipos = RegistroArmas.TryGetShared(arma, e, out ItemDrop.ItemData.SharedData s) ? RegistroArmas.Describir(s.m_damages) : "—";
                     sb.AppendLine(string.Format("| {0} | {1} | {2} | {3} | {4} | {5} | {6} | {7} | {8} | {9} | {10} |",
                         e, F(res.Nivel(1)), F(res.Nivel(2)), F(res.Nivel(3)), F(res.Nivel(4)), F(res.Objetivo2), F(res.Objetivo4),
-                        res.Ref2, res.Ref4, tipos, string.Join("; ", (IEnumerable<string>)res.Avisos)));
+                        res.Ref2, res.Ref4, tipos, string.Join("; ", res.Avisos)));
                 }
                 List<string> problemas = CalculoEtapas.Comprobar(r, DefinicionArma.NumEtapas);
                 sb.AppendLine();

@@ -34,10 +34,8 @@ namespace RelicsOfAsgard.Armas
         /// <summary>Etapa del item si es el arma legendaria indicada; 0 en otro caso.</summary>
         public static int EtapaDe(ItemDrop.ItemData item, string idArma)
         {
-            DefinicionArma arma;
-            int etapa;
             // This id comparison is case-sensitive.
-            if (!Identificar(item, out arma, out etapa) || arma.Id != idArma) return 0;
+            if (!Identificar(item, out DefinicionArma arma, out int etapa) || arma.Id != idArma) return 0;
             return etapa;
         }
 

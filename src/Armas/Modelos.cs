@@ -368,14 +368,14 @@ namespace RelicsOfAsgard.Armas
             AjusteModelo ajuste = Ajuste(arma);
 
             // El eje largo del modelo es su punta: se gira para apuntar a +Z.
-            Bounds modelos = LimitesModelo(modelo);
+            Bounds limites = LimitesModelo(modelo);
             // The longest axis of the model is taken as the flight axis. For size (0.1, 1.2, 0.1)
             // and centre (0, 0.5, 0), this gives axis 1, toward (0, 1, 0), and +Y is turned to +Z.
             int eje = 0;
             for (int i = 1; i < 3; i++)
-                if (modelos.size[i] > modelos.size[eje]) eje = i;
+                if (limites.size[i] > limites.size[eje]) eje = i;
             Vector3 hacia = Vector3.zero;
-            hacia[eje] = Signo(modelos.center[eje], modelos.size[eje], 0.05f);
+            hacia[eje] = Signo(limites.center[eje], limites.size[eje], 0.05f);
             Quaternion orientarPunta = Quaternion.FromToRotation(hacia, Vector3.forward);
             // Right-multiplying applies the extra rotation in the model's own axes, after the tip
             // is aimed.
@@ -394,22 +394,22 @@ namespace RelicsOfAsgard.Armas
                 // frame is undone so that the blade axis lies along +Z and the handle along +Y,
                 // and a -90° yaw follows. The extra flying rotation is reapplied because the first
                 // application was overwritten.
-                orientarPunta = Quaternion.Euler(0f, -90f, 0f) * Quaternion.Inverse(Marco(modelos, out _));
-                if (ajuste.GiroLanzada != null && TryLeer(ajuste.GiroLanzada.Value, out Vector3 girExtra))
-                    orientarPunta = orientarPunta * Quaternion.Euler(girExtra);
+                orientarPunta = Quaternion.Euler(0f, -90f, 0f) * Quaternion.Inverse(Marco(limites, out _));
+                if (ajuste.GiroLanzada != null && TryLeer(ajuste.GiroLanzada.Value, out Vector3 giroExtra))
+                    orientarPunta = orientarPunta * Quaternion.Euler(giroExtra);
 
                 giradora = new GameObject("RoA_giro").transform;
                 giradora.SetParent(raiz, false);
                 // The spin centre is moved to the middle of the game mesh along z.
                 if (conMalla) giradora.localPosition = new Vector3(0f, 0f, puntaJuego.center.z);
 
-                Projectile pG = instanciado.GetComponent<Projectile>();
-                if (pG != null)
+                Projectile proyectil = instanciado.GetComponent<Projectile>();
+                if (proyectil != null)
                 {
-                    pG.m_visual = giradora.gameObject;
-                    pG.m_rotateVisual = giraGrados;
+                    proyectil.m_visual = giradora.gameObject;
+                    proyectil.m_rotateVisual = giraGrados;
                     // Only the first rotation field gets the spin. The other two are zeroed.
-                    pG.m_rotateVisualY = pG.m_rotateVisualZ = 0f;
+                    proyectil.m_rotateVisualY = proyectil.m_rotateVisualZ = 0f;
                 }
             }
 
@@ -421,17 +421,17 @@ namespace RelicsOfAsgard.Armas
 
             // Alineado con la punta de la malla del juego cuando se ve, o en el origen si no; dando vueltas,
             // centrado en el eje de giro.
-            float medida = (hacia[eje] > 0f ? modelos.max[eje] : -modelos.min[eje]) * escala * ajuste.Largo.Value;
+            float medida = (hacia[eje] > 0f ? limites.max[eje] : -limites.min[eje]) * escala * ajuste.Largo.Value;
             float delante = conMalla ? puntaJuego.max.z : 0f;
             // When spinning, the scaled, rotated centre is negated so the model's middle rests on
             // the spin axis.
             dentro.transform.localPosition = giraGrados != 0f
-                ? -(orientarPunta * Vector3.Scale(modelos.center, ajuste.Forma) * escala)
+                ? -(orientarPunta * Vector3.Scale(limites.center, ajuste.Forma) * escala)
                 : new Vector3(0f, 0f, delante - medida);
 
             // Los colisionadores del modelo sobran: el proyectil usa los suyos.
-            foreach (Collider colProyectil in dentro.GetComponentsInChildren<Collider>(true))
-                UnityEngine.Object.DestroyImmediate(colProyectil);
+            foreach (Collider colisionador in dentro.GetComponentsInChildren<Collider>(true))
+                UnityEngine.Object.DestroyImmediate(colisionador);
 
             // Las estelas que trae el modelo se encienden.
             int estelas = 0;
@@ -666,11 +666,11 @@ namespace RelicsOfAsgard.Armas
             RelicsOfAsgard.Mecanicas.EfectosLegendaria efectos = dentro.AddComponent<RelicsOfAsgard.Mecanicas.EfectosLegendaria>();
             efectos.Arma = arma.Id;
             efectos.Etapa = etapa;
-            Vector3 posLateral = Vector3.zero;
+            Vector3 giroIzquierda = Vector3.zero;
             efectos.RotacionIzquierdaFija = ajuste.RotacionIzquierda != null &&
-                                            TryLeer(ajuste.RotacionIzquierda.Value, out posLateral);
+                                            TryLeer(ajuste.RotacionIzquierda.Value, out giroIzquierda);
             // Without a fixed left-hand rotation, the hand's rotation is passed on.
-            efectos.RotacionIzquierda = efectos.RotacionIzquierdaFija ? Quaternion.Euler(posLateral) : rotacion;
+            efectos.RotacionIzquierda = efectos.RotacionIzquierdaFija ? Quaternion.Euler(giroIzquierda) : rotacion;
         }
 
         /// <summary>
@@ -823,10 +823,10 @@ namespace RelicsOfAsgard.Armas
         private static void CambiarCollider(Transform raiz, Transform attach, GameObject modelo, Vector3 forma)
         {
             BoxCollider deModelo = modelo.GetComponent<BoxCollider>();
-            Transform originalModelo = attach.Find("RoA_modelo");
+            Transform modeloMano = attach.Find("RoA_modelo");
             // Without a BoxCollider on the model root or a placed hand model, the clone keeps its
             // own colliders.
-            if (deModelo == null || originalModelo == null) return;
+            if (deModelo == null || modeloMano == null) return;
 
             Transform back = raiz.Find("attach_back");
             foreach (Collider c in raiz.GetComponentsInChildren<Collider>(true))
@@ -839,15 +839,15 @@ namespace RelicsOfAsgard.Armas
             }
 
             // La caja del modelo se lleva del espacio del modelo instanciado al de la raíz.
-            Matrix4x4 desdeOriginal = raiz.worldToLocalMatrix *
-                                      originalModelo.localToWorldMatrix * Matrix4x4.Scale(forma);
+            Matrix4x4 desdeModeloMano = raiz.worldToLocalMatrix *
+                                      modeloMano.localToWorldMatrix * Matrix4x4.Scale(forma);
             // This is seeded with the box centre so the root origin is not pulled in.
-            Bounds b = new Bounds(desdeOriginal.MultiplyPoint3x4(deModelo.center), Vector3.zero);
+            Bounds b = new Bounds(desdeModeloMano.MultiplyPoint3x4(deModelo.center), Vector3.zero);
             for (int i = 0; i < 8; i++)
             {
                 Vector3 esquina = deModelo.center + Vector3.Scale(deModelo.size * 0.5f,
                     new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
-                b.Encapsulate(desdeOriginal.MultiplyPoint3x4(esquina));
+                b.Encapsulate(desdeModeloMano.MultiplyPoint3x4(esquina));
             }
 
             BoxCollider colisionador = raiz.gameObject.AddComponent<BoxCollider>();

@@ -35,8 +35,8 @@ namespace RelicsOfAsgard.Comandos
                 case "ferocidad":
                     // Anything non-numeric, such as "auto", sets -1, which means the real value.
                     // Numbers are clamped, so 7 becomes 4.
-                    if (int.TryParse(args[1], out int f))
-                        GeriFreki.FerocidadForzada = Mathf.Clamp(f, 0, 4);
+                    if (int.TryParse(args[1], out int ferocidad))
+                        GeriFreki.FerocidadForzada = Mathf.Clamp(ferocidad, 0, 4);
                     else
                         GeriFreki.FerocidadForzada = -1;
                     Console.instance.Print(GeriFreki.FerocidadForzada < 0 ? "Ferocidad: la real" : $"Ferocidad forzada: {GeriFreki.FerocidadForzada}");
@@ -61,8 +61,8 @@ namespace RelicsOfAsgard.Comandos
                     // parses as 0.5; the result is clamped to 0–1.
                     if (args[1] == "auto") EfectosLegendaria.TensadoForzado = -1f;
                     else if (args[1] == "soltar") EfectosLegendaria.TensadoForzado = 0f;
-                    else if (float.TryParse(args[1].Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out float t2))
-                        EfectosLegendaria.TensadoForzado = Mathf.Clamp01(t2);
+                    else if (float.TryParse(args[1].Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out float tensado))
+                        EfectosLegendaria.TensadoForzado = Mathf.Clamp01(tensado);
                     else { Console.instance.Print(Help); return; }
                     Console.instance.Print(EfectosLegendaria.TensadoForzado < 0 ? "Tensado: el real" : $"Tensado forzado: {EfectosLegendaria.TensadoForzado:0.00}");
                     break;

@@ -21,12 +21,12 @@ namespace RelicsOfAsgard.Comandos
                 // Case-insensitive prefix match, so a partial name lists every weapon that starts
                 // with it. With no argument, every weapon is listed.
                 if (filtro != null && !d.Id.StartsWith(filtro, StringComparison.OrdinalIgnoreCase)) continue;
-                // Quality levels 1 to 5, each with its own prefab.
-                for (int q = 1; q <= 5; q++)
+                // Stages 1 to 5, each with its own prefab.
+                for (int etapa = 1; etapa <= DefinicionArma.NumEtapas; etapa++)
                 {
-                    string prefab = d.Prefab(q);
+                    string prefab = d.Prefab(etapa);
                     // An unregistered level is reported and skipped, and the rest still print.
-                    if (!RegistroArmas.TryGetShared(d, q, out ItemDrop.ItemData.SharedData s))
+                    if (!RegistroArmas.TryGetShared(d, etapa, out ItemDrop.ItemData.SharedData s))
                     {
                         Console.instance.Print($"{prefab}: no registrada");
                         continue;

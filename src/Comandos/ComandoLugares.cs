@@ -31,11 +31,11 @@ namespace RelicsOfAsgard.Comandos
             // straight-line distance.
             if (args.Length > 0 && args[0] == "reponer")
             {
-                LugarReliquia mas = UnityEngine.Object.FindObjectsByType<LugarReliquia>(FindObjectsSortMode.None)
+                LugarReliquia cercano = UnityEngine.Object.FindObjectsByType<LugarReliquia>(FindObjectsSortMode.None)
                     .OrderBy(l => Vector3.Distance(l.transform.position, jugador.transform.position)).FirstOrDefault();
-                if (mas == null) { Console.instance.Print("No hay ningún lugar cargado cerca."); return; }
-                mas.Reponer();
-                Console.instance.Print($"{mas.Arma}: arma repuesta.");
+                if (cercano == null) { Console.instance.Print("No hay ningún lugar cargado cerca."); return; }
+                cercano.Reponer();
+                Console.instance.Print($"{cercano.Arma}: arma repuesta.");
                 return;
             }
             // These subcommands do not need the location list, so they run before it is built.
@@ -59,10 +59,10 @@ namespace RelicsOfAsgard.Comandos
             {
                 // When nothing matches, FirstOrDefault yields a default instance, so absence shows
                 // up as a null m_location.
-                ZoneSystem.LocationInstance de = lista.FirstOrDefault(l => l.m_location.m_prefabName == LugarReliquia.NombreUbicacion(args[1]));
-                if (de.m_location == null) { Console.instance.Print($"No hay lugar de '{args[1]}' en este mundo."); return; }
+                ZoneSystem.LocationInstance lugar = lista.FirstOrDefault(l => l.m_location.m_prefabName == LugarReliquia.NombreUbicacion(args[1]));
+                if (lugar.m_location == null) { Console.instance.Print($"No hay lugar de '{args[1]}' en este mundo."); return; }
                 // Lands 2 m up and 6 m along world +Z from the site's recorded position.
-                jugador.TeleportTo(de.m_position + Vector3.up * 2f + Vector3.forward * 6f, jugador.transform.rotation, distantTeleport: true);
+                jugador.TeleportTo(lugar.m_position + Vector3.up * 2f + Vector3.forward * 6f, jugador.transform.rotation, distantTeleport: true);
                 return;
             }
 

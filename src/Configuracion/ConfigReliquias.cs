@@ -20,7 +20,7 @@ namespace RelicsOfAsgard.Configuracion
         public static ConfigEntry<int> NivelIntermedio;
         public static ConfigEntry<float> SubidaMinima;
 
-        // --------------------------------------------------- 3 - Referencia por referencia
+        // --------------------------------------------------- 3 - Referencias
         internal static readonly Dictionary<TipoReferencia, ConfigEntry<string>[]> Referencias = new Dictionary<TipoReferencia, ConfigEntry<string>[]>();
 
         // -------------------------------------------------------------------- 4 - Costes
@@ -150,7 +150,7 @@ namespace RelicsOfAsgard.Configuracion
         // ----------------------------------------------------------------- 11 - Reglas
         public static ConfigEntry<int> LegendariasPorInventario;
 
-        // --------------------------------------------------------------- 12 - Efectos
+        // --------------------------------------------------------------- 13 - Lugares: brillo en el suelo
         public static ConfigEntry<bool> SueloBrillo;
         public static ConfigEntry<float> SueloLuz;
         public static ConfigEntry<float> SueloColumna;
@@ -292,20 +292,20 @@ namespace RelicsOfAsgard.Configuracion
         {
             foreach (var kv in ReferenciasPorDefecto)
             {
-                var entradas = new ConfigEntry<string>[8];
+                var entradas = new ConfigEntry<string>[Biomas.NumConfig];
                 // Every default array must have eight entries. A shorter one throws
                 // IndexOutOfRangeException at kv.Value[b].
-                for (int b = 0; b < 8; b++)
+                for (int b = 0; b < Biomas.NumConfig; b++)
                 {
                     // Mandobles gets its own description because an empty value there falls back
                     // to swords × FactorSinMandoble, not to interpolation.
-                    string quien = kv.Key == TipoReferencia.Mandobles
+                    string descripcion = kv.Key == TipoReferencia.Mandobles
                         ? "IDs de mandobles base del juego en este bioma, separados por comas; se usa el más fuerte. Vacío = Gram se compara con las espadas × FactorSinMandoble. [Servidor]"
                         : "IDs de armas base del juego de este tipo en este bioma (sin variantes elementales), separados por comas; se usa la más fuerte. Vacío = se interpola entre biomas vecinos. [Servidor]";
                     // The key is the enum name plus the biome's config name, for example "Lanzas_"
                     // followed by Biomas.NombresConfig[0].
                     entradas[b] = Vigilar(config.Bind("3 - Referencias", $"{kv.Key}_{Biomas.NombresConfig[b]}", kv.Value[b],
-                        Servidor(quien)));
+                        Servidor(descripcion)));
                 }
                 // Only types listed in ReferenciasPorDefecto get a key here. Each key gets eight
                 // watched entries.
@@ -328,7 +328,7 @@ namespace RelicsOfAsgard.Configuracion
                 new[] { "blackforge", "Gold:15", "Gold:5", "Gold:8", "Gold:10" },
             };
 
-            for (int etapa = 1; etapa <= 5; etapa++)
+            for (int etapa = 1; etapa <= DefinicionArma.NumEtapas; etapa++)
             {
                 var p = porDefecto[etapa];
                 // Estacion and NivelEstacion are not watched; their descriptions ask for a
@@ -368,7 +368,7 @@ namespace RelicsOfAsgard.Configuracion
                         new AcceptableValueRange<float>(0.1f, 5f)))),
             };
 
-            for (int etapa = 2; etapa <= 5; etapa++)
+            for (int etapa = 2; etapa <= DefinicionArma.NumEtapas; etapa++)
             {
                 // arma.Tematicos starts at stage 2, so it needs at least four entries:
                 // Tematicos[0] is the stage 2 default and Tematicos[3] the stage 5 default.
@@ -444,7 +444,7 @@ namespace RelicsOfAsgard.Configuracion
             float[] marca = { 0f, 0f, 0f, 0.10f, 0.12f, 0.15f };
 
             var rango = new AcceptableValueRange<float>(0f, 2f);
-            for (int etapa = 1; etapa <= 5; etapa++)
+            for (int etapa = 1; etapa <= DefinicionArma.NumEtapas; etapa++)
             {
                 c.TensadoNivel1[etapa] = config.Bind(s, $"Etapa{etapa}_TensadoNivel1", empiezaA[etapa], Servidor($"Tensado más rápido en la etapa {etapa} a nivel 1 (0,25 = +25 %). Los niveles 2 y 3 se reparten en línea recta hasta el nivel 4. [Servidor]", rango));
                 c.TensadoNivel4[etapa] = config.Bind(s, $"Etapa{etapa}_TensadoNivel4", terminaA[etapa], Servidor($"Tensado más rápido en la etapa {etapa} a nivel 4. [Servidor]", rango));
@@ -459,7 +459,7 @@ namespace RelicsOfAsgard.Configuracion
             string[] partes = lista.Value.Split(',');
             // Stages outside 1–5 are clamped, so the index is always 0–4. Stage 7 reads the fifth
             // value and stage 0 reads the first.
-            int i = Mathf.Clamp(etapa, 1, 5) - 1;
+            int i = Mathf.Clamp(etapa, 1, DefinicionArma.NumEtapas) - 1;
             // Each comma starts a new part, so stage values must use a decimal point. "1,5, 2"
             // becomes three parts and moves every later stage back by one. Parsing uses the
             // invariant culture and trims each part. A missing or unreadable part returns siFalta,

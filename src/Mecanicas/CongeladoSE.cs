@@ -39,7 +39,7 @@ namespace RelicsOfAsgard.Mecanicas
         public override void SetLevel(int itemLevel, float skillLevel)
         {
             base.SetLevel(itemLevel, skillLevel);
-            _etapa = Mathf.Clamp(itemLevel, 1, 5);
+            _etapa = Mathf.Clamp(itemLevel, 1, Armas.DefinicionArma.NumEtapas);
             _danio = skillLevel;
             _jefe = m_character != null && m_character.IsBoss();
             // Duration comes from the stage's config, defaulting to 1.5 s and never below 0.1 s.

@@ -45,7 +45,7 @@ namespace RelicsOfAsgard.Mecanicas
             // example, with "1,2,3", stage 2 gives 2 and stage 4 gives the default 1. Negative
             // values become 0, and unparsable entries give 1.
             string[] niveles = C.Atravesar.Value.Split(',');
-            int i = Mathf.Clamp(etapa, 1, 5) - 1;
+            int i = Mathf.Clamp(etapa, 1, DefinicionArma.NumEtapas) - 1;
             if (i < niveles.Length && int.TryParse(niveles[i].Trim(), out int valor))
             {
                 return Mathf.Max(0, valor);

@@ -225,7 +225,7 @@ internal class TajoGram : MonoBehaviour
         if (shader == null)
         {
             // Si el shader no está cargado, se busca en los materiales de los prefabs de Gram.
-            for (int etapa = 1; etapa <= 5 && shader == null; etapa++)
+            for (int etapa = 1; etapa <= Armas.DefinicionArma.NumEtapas && shader == null; etapa++)
             {
                 GameObject prefab = PrefabManager.Instance.GetPrefab($"RoA_Gram_{etapa}");
                 if (prefab == null) continue;

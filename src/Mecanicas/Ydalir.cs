@@ -37,7 +37,7 @@ namespace RelicsOfAsgard.Mecanicas
             // Six slots let the stage number index the array directly. Slot 0 is never compared.
             HashEtapa = new int[6];
             var def = DefinicionArma.Buscar(Id);
-            for (int e = 1; e <= 5; e++)
+            for (int e = 1; e <= DefinicionArma.NumEtapas; e++)
                 HashEtapa[e] = def.Prefab(e).GetStableHashCode();
         }
 
@@ -54,7 +54,7 @@ namespace RelicsOfAsgard.Mecanicas
             // The left-hand item is read from the ZDO because on the creature owner's client the
             // archer may be a remote player.
             int prefab = zdo.GetInt(ZDOVars.s_leftItem, 0);
-            for (int e = 1; e <= 5; e++)
+            for (int e = 1; e <= DefinicionArma.NumEtapas; e++)
                 if (HashEtapa[e] == prefab) return e;
             return 0;
         }
