@@ -16,12 +16,12 @@ namespace RelicsOfAsgard.Mecanicas
     /// </summary>
     internal static class Gram
     {
+        private const string Id = "Gram";
         /// <summary>
         /// Used both as the parry timing window (block timer under 0.25 s) and as the minimum
         /// charge for the release flash in the DoMeleeAttack postfix, so changing it moves both
         /// thresholds.
         /// </summary>
-        private const string Id = "Gram";
         private const float VentanaParry = 0.25f;
 
         /// <summary>Instante hasta el que la carga se mantiene completa tras un parry perfecto.</summary>
