@@ -25,7 +25,7 @@ namespace RelicsOfAsgard.Comandos
                 for (int etapa = 1; etapa <= DefinicionArma.NumEtapas; etapa++)
                 {
                     string prefab = d.Prefab(etapa);
-                    // An unregistered level is reported and skipped, and the rest still print.
+                    // An unregistered stage is reported and skipped, and the rest still print.
                     if (!RegistroArmas.TryGetShared(d, etapa, out ItemDrop.ItemData.SharedData s))
                     {
                         Console.instance.Print($"{prefab}: no registrada");

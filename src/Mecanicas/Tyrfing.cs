@@ -109,7 +109,7 @@ namespace RelicsOfAsgard.Mecanicas
                     ZNetView nv = __instance.GetComponent<ZNetView>();
                     // The heal is counted only on the client that owns the dead creature. Without
                     // this, each client would heal the wielder once.
-                    if (nv == null || !nv.IsValid() || !nv.IsOwner()) return;              // un único dueño contabiliza
+                    if (nv == null || !nv.IsValid() || !nv.IsOwner()) return;                    // un único dueño contabiliza
 
                     // The last hit decides the killer, so only a sword blow that finishes the
                     // creature can heal.
